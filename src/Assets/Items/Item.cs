@@ -1,0 +1,10 @@
+using Godot;
+
+public partial class Item : BNode, IItem
+{
+
+	public void Initiate(ItemResource itemResource, Texture2D iconTexture)
+	{
+
+	}
+}

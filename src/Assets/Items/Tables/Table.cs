@@ -1,0 +1,14 @@
+using Godot;
+
+public partial class Table : Furniture
+{
+    public override void _Ready()
+    {
+        base._Ready();
+    }
+
+    public override void Interact(Player player)
+    {
+
+    }
+}

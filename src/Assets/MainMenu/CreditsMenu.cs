@@ -1,0 +1,27 @@
+using Godot;
+
+public partial class CreditsMenu : PanelContainer
+{
+    [Signal]
+    public delegate void OnClosedEventHandler();
+
+    [Export]
+    private Button _returnButton;
+
+    public override void _Ready()
+    {
+        _returnButton.ButtonDown += CloseContext;
+        Visible = false;
+    }
+
+    public void CloseContext()
+    {
+        Visible = false;
+        EmitSignal(SignalName.OnClosed);
+    }
+    public void OpenMenu()
+    {
+        Visible = true;
+        _returnButton.GrabFocus();
+    }
+}
