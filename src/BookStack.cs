@@ -178,7 +178,7 @@ public partial class BookStack : BStaticBody2D, IInteractable
 
 	public void HandleClick()
 	{
-		if (UiStateManager.CurrentState == GameUiState.World)
+		if (UiStateManager.CurrentState == UiStateManager.State.None)
 		{
 			if (!_isPlayerStack)
 			{

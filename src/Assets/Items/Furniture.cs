@@ -66,7 +66,7 @@ public partial class Furniture : BStaticBody2D, IItem
     public void HandleClick()
     {
         // Only interact if state is Normal
-        if (UiStateManager.CurrentState == UiStateManager.State.Normal)
+        if (UiStateManager.CurrentState == UiStateManager.State.None)
         {
             if (Global.Player.GlobalPosition.DistanceTo(this.GlobalPosition) <= 30f)
             {

@@ -1,5 +1,4 @@
 using Godot;
-using ProjectPinocchio2;
 
 public partial class MainLevel : BNode, ISaveAble
 {

@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using ExtensionMethods;
 using Godot;
 using Godot.Collections;
-using PersistenceManager;
 
-namespace BTimer;
 
 [SuppressMessage("ReSharper", "UnusedMember.Global", Justification = "Intended for use by other classes")]
 public partial class TimeManager : BNode, ISaveAble

@@ -1,7 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using ExtensionMethods;
 using Godot;
-using UiStateManager;
 
 namespace GameMenus;
 

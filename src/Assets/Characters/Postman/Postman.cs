@@ -1,7 +1,6 @@
 using Godot;
 using System;
 using System.Linq;
-using CSharpHelpers;
 using Godot.Collections;
 using Array = System.Array;
 

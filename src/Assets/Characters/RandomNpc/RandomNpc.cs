@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BookStore.SaveSystem;
-using ExtensionMethods;
 using Godot;
 using Godot.Collections;
 using Array = Godot.Collections.Array;
@@ -165,7 +163,7 @@ public partial class RandomNpc : BCharacterBody2D, IInteractable
 
     public void HandleClick()
     {
-        if (UiStateManager.CurrentState != UiStateManager.State.InGame)
+        if (UiStateManager.CurrentState != UiStateManager.State.None)
         {
             return;
         }

@@ -72,7 +72,7 @@ public partial class ScriptedNpc : BCharacterBody2D, ISaveAble, IInteractable {
     }
 
     public void HandleClick() {
-        if(UiStateManager.CurrentState != UiStateManager.State.Normal) return;
+        if(UiStateManager.CurrentState != UiStateManager.State.None) return;
         if(Global.Player.GlobalPosition.DistanceTo(GlobalPosition) > 30.0f) return;
         Interact(Global.Player);
     }

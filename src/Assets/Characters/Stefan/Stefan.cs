@@ -136,7 +136,7 @@ public partial class Stefan : BCharacterBody2D, ISaveAble, IInteractable
         }
 
         if (!@event.IsPressed() || mouseEvent.ButtonIndex != MouseButton.Left ||
-            UiStateManager.CurrentState != UiStateManager.State.Normal)
+            UiStateManager.CurrentState != UiStateManager.State.None)
         {
             return;
         }
@@ -216,7 +216,7 @@ public partial class Stefan : BCharacterBody2D, ISaveAble, IInteractable
 
     public void HandleClick()
     {
-        if (UiStateManager.CurrentState != UiStateManager.State.Normal)
+        if (UiStateManager.CurrentState != UiStateManager.State.None)
         {
             return;
         }

@@ -63,7 +63,7 @@ public partial class Shelf : Furniture, IInteractable, IBookStorage
         if (!IsPlacedInLevel)
             return;
 
-        if (UiStateManager.CurrentState != UiState.InGame)
+        if (UiStateManager.CurrentState != UiStateManager.State.None)
             return;
 
         if (GlobalPosition.Y >= player.GlobalPosition.Y)

@@ -29,7 +29,7 @@ public partial class Storage : Furniture, IInteractable, IBookStorage
 
     public override void Interact(Player player)
     {
-        if (IsPlacedInLevel && UiStateManager.CurrentState == UiState.Gameplay)
+        if (IsPlacedInLevel && UiStateManager.CurrentState == UiStateManager.State.None)
         {
             _shelfMenu.Open(player, this);
         }

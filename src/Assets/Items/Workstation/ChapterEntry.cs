@@ -1,4 +1,3 @@
-using TaldaZa.Extensions;
 using Godot;
 
 public partial class ChapterEntry : HBoxContainer

@@ -1,4 +1,3 @@
-using TaldaZa.Generation;
 using Godot;
 using System;
 

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using ProjectPinocchio2;
 
 public partial class EndOfDayReportEntry : HBoxContainer
 {

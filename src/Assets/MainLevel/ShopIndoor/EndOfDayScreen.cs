@@ -1,5 +1,3 @@
-using GodotStates;
-using GD3;
 using Godot;
 using System;
 using System.Linq;

@@ -1,8 +1,7 @@
 using Godot;
 using System;
 using System.Linq;
-using System.Collections.Immutable;
-using Project_Pinocchio;
+using System.Collections.Generic;
 
 public partial class Shop : BNode, ISaveAble
 {
@@ -300,21 +299,21 @@ public partial class Shop : BNode, ISaveAble
 		_shopOpenClosedParticles.Emitting = true;
 		_shopOpenClosedSprite.Texture = _shopClosedTexture;
 		
-		if (UiStateManager.CurrentState != UiStateManager.State.Default)
+		if (UiStateManager.CurrentState != UiStateManager.State.None)
 		{
 			await ToSignal(Global.EventBus, EventBus.SignalName.UiIsFree);
 		}
 		
 		_endOfDayScreen.Open(_booksSoldToday, _furniturePlacedToday, _furnitureSoldToday, _booksBoughtToday);
 		
-		if (UiStateManager.CurrentState != UiStateManager.State.Default)
+		if (UiStateManager.CurrentState != UiStateManager.State.None)
 		{
 			await ToSignal(Global.EventBus, EventBus.SignalName.UiIsFree);
 		}
 		
 		_newBookReleasesMenu.Open();
 		
-		if (UiStateManager.CurrentState != UiStateManager.State.Default)
+		if (UiStateManager.CurrentState != UiStateManager.State.None)
 		{
 			await ToSignal(Global.EventBus, EventBus.SignalName.UiIsFree);
 		}

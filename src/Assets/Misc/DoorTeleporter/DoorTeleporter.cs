@@ -66,7 +66,7 @@ public partial class DoorTeleporter : BArea
                     _shopDoorClosing.Play(0);
                 }
 
-                if (Global.Level.Stefan.NextTutorial == Tutorial.TutorialSteps.StepOne)
+                if (Global.Level.Stefan.NextTutorial == Stefan.Tutorial.None)
                 {
                     DialogManager.OpenStepOneTutorial(player);
                 }

@@ -152,7 +152,7 @@ public partial class FurniturePlacer : BNode, IUiContext
     {
         if (_mode == Mode.Delete || _mode == Mode.Move)
         {
-            if (UiStateManager.ActiveInputDevice == UiStateManager.InputDevice.KeyboardAndMouse)
+            if (UiStateManager.ActiveInputDevice == UiStateManager.InputDevice.KeyboardMouse)
             {
                 var mousePosition = GetGlobalMousePosition();
                 _demolitionArea.GlobalPosition = GetSnappedGlobalPlacementPosition(mousePosition);
@@ -168,9 +168,9 @@ public partial class FurniturePlacer : BNode, IUiContext
 
             var overlappingAreas = _demolitionArea.GetOverlappingAreas();
             Furniture furnitureToHighlight = null;
-            foreach (var area in overlappingAreas.OrderByDescending(x => x.GetParent() is SmallDeco))
+            foreach (var overlappingArea in overlappingAreas.OrderByDescending(x => x.GetParent() is SmallDeco))
             {
-                if (area.GetParent() is Furniture furniture)
+                if (overlappingArea.GetParent() is Furniture furniture)
                 {
                     furnitureToHighlight = furniture;
                     break;
@@ -195,7 +195,7 @@ public partial class FurniturePlacer : BNode, IUiContext
         {
             return;
         }
-        if (UiStateManager.ActiveInputDevice == UiStateManager.InputDevice.KeyboardAndMouse)
+        if (UiStateManager.ActiveInputDevice == UiStateManager.InputDevice.KeyboardMouse)
         {
             _furniturePlacingFastMoveControlsContainer.Visible = false;
             var mousePosition = GetGlobalMousePosition();
@@ -428,7 +428,7 @@ public partial class FurniturePlacer : BNode, IUiContext
 
         if (_mode == Mode.Build)
         {
-            if (Global.Level.Stefan.NextTutorial >= TutorialSteps.PlacedFurnitureWaitingForCustomersAndShopping && Global.Player.HasEnoughMoneyToBuy(resource.Cost) && !(placedFurniture is CashRegister) && !(placedFurniture is Workstation))
+            if (Global.Level.Stefan.NextTutorial >= Stefan.Tutorial.StepThree && Global.Player.HasEnoughMoneyToBuy(resource.Cost) && !(placedFurniture is CashRegister) && !(placedFurniture is Workstation))
             {
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
                 HandleItemSelected(resource);

@@ -37,5 +37,6 @@ public partial class GenreItem : BControl
 	public void HandleActivate()
 	{
 		Global.EventBus.EmitSignal(EventBus.SignalName.UpdateBackgroundEffect, (int) _genre);
+		EmitSignal(SignalName.GenreSelected, (int) _genre);
 	}
 }

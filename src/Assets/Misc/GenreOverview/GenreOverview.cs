@@ -107,7 +107,7 @@ public partial class GenreOverview : BControl, IUiContext, ISaveAble
 
     public override void _Input(InputEvent @event)
     {
-        if (@event.IsActionPressed("open_genre_overview") && UiStateManager.CurrentState == UiStateManager.State.Closed && Global.Level.Stefan.NextTutorial >= StefanNode.Tutorial.AbilityGenreOverview)
+        if (@event.IsActionPressed("open_genre_overview") && UiStateManager.CurrentState == UiStateManager.State.None && Global.Level.Stefan.NextTutorial >= Stefan.Tutorial.StepSix)
         {
           Open();
         }
@@ -120,7 +120,7 @@ public partial class GenreOverview : BControl, IUiContext, ISaveAble
 
     private void Open()
     {
-        if (UiStateManager.CurrentState != UiStateManager.State.Closed) return;
+        if (UiStateManager.CurrentState != UiStateManager.State.None) return;
 
         _closeButton.GrabFocus();
 

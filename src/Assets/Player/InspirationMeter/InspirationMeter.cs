@@ -45,7 +45,7 @@ public partial class InspirationMeter : BNode
             Global.EventBus.EmitSignal(EventBus.SignalName.FoundFirstLetter);
         }
 
-        if (Global.Level.Stefan.NextTutorial < Tutorial.Tutorials.DONE)
+        if (Global.Level.Stefan.NextTutorial < Stefan.Tutorial.Finished)
         {
             return;
         }

@@ -51,7 +51,7 @@ public partial class SellScreen : BControl, IUiContext
 
     public void Open(RandomNpc customer, BookResource bookToBuy)
     {
-        if (UiStateManager.CurrentState != UiStateManager.State.World) return;
+        if (UiStateManager.CurrentState != UiStateManager.State.None) return;
         
         _bookPrice = (int)(bookToBuy.GetSellPrice() * customer.BonusMultiplier);
         

@@ -7,7 +7,7 @@ public partial class LargeMirror : LargeDeco, IInteractable
 
     public override void Interact(Player player)
 	{
-		if (UiStateManager.CurrentState != UiState.Ui)
+		if (UiStateManager.CurrentState != UiStateManager.State.None)
 		{
 			return;
 		}

@@ -84,7 +84,7 @@ public partial class VoombaStationMenu : BControl, IUiContext
 
 	internal void Open()
 	{
-		if (UiStateManager.CurrentState != UiStateManager.State.Gameplay)
+		if (UiStateManager.CurrentState != UiStateManager.State.None)
 		{
 			return;
 		}

@@ -1,8 +1,5 @@
 using Godot;
 using Godot.Collections;
-using ProjectPinocchio.Scripts.LevelScripts;
-using ProjectPinocchio.Scripts.TempLevel;
-using ProjectPinocchio.Scripts.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -101,7 +98,7 @@ public partial class Player : BCharacterBody2D, ISaveAble
 
     public override void _Process(double delta)
     {
-        if (Global.Level.Shop.IsShopOpen && CurrentLocation == DoorTeleporter.Location.MainWorld && Global.Level.Stefan.NextTutorial > Stefan.TutorialFlow.FirstSale)
+        if (Global.Level.Shop.IsShopOpen && CurrentLocation == DoorTeleporter.Location.Outdoor && Global.Level.Stefan.NextTutorial > Stefan.Tutorial.StepFive)
         {
             Keybindings.ShowCustomerChat();
         }
@@ -141,7 +138,7 @@ public partial class Player : BCharacterBody2D, ISaveAble
         allInteractables.AddRange(interactableAreas2D);
         allInteractables.AddRange(interactableBodies2D);
 
-        if (UiStateManager.CurrentState == UIStateManager.State.GAMEPLAY)
+        if (UiStateManager.CurrentState == UiStateManager.State.None)
         {
             Node2D nearestInteractable = allInteractables.OrderBy(x => x.GlobalPosition.DistanceTo(GlobalPosition)).FirstOrDefault();
 
@@ -161,7 +158,7 @@ public partial class Player : BCharacterBody2D, ISaveAble
             }
         }
 
-        if (Input.IsActionJustPressed("gamepad_interact") && UiStateManager.CurrentState == UIStateManager.State.GAMEPLAY)
+        if (Input.IsActionJustPressed("gamepad_interact") && UiStateManager.CurrentState == UiStateManager.State.None)
         {
             foreach (Node2D interactable in allInteractables)
             {

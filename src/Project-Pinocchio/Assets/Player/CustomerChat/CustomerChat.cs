@@ -21,7 +21,7 @@ public partial class CustomerChat : BNode
 
 	public override void _Input(InputEvent @event)
 	{
-		if(@event.IsActionPressed("start_customer_chat") && Global.Player.CurrentLocation == Locations.Streets && UiStateManager.CurrentState == UiState.Default && Global.Level.Shop.IsShopOpen && (int)Global.Level.Stefan.NextTutorial > 5)
+		if(@event.IsActionPressed("start_customer_chat") && Global.Player.CurrentLocation == DoorTeleporter.Location.Outdoor && UiStateManager.CurrentState == UiStateManager.State.None && Global.Level.Shop.IsShopOpen && (int)Global.Level.Stefan.NextTutorial > 5)
 		{
 			Start();
 		}

@@ -1,7 +1,7 @@
 using Godot;
 
 
-public partial class Rubbish : BArea, IHoldInteractable {
+public partial class Rubbish : BArea, IHoldInteractable, IUiContext {
 	[Export]
 	private ProgressBar _progressBar;
 	[Export]

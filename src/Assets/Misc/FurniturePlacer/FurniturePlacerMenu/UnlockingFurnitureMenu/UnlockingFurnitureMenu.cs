@@ -16,7 +16,7 @@ public partial class UnlockingFurnitureMenu : BControl, IUiContext
 
 	public async void Open(Array<ItemResource> unlockingItems)
 	{
-		if (UiStateManager.CurrentState != UiStateManager.State.Free)
+		if (UiStateManager.CurrentState != UiStateManager.State.None)
 		{
 			await ToSignal(Global.EventBus, EventBus.SignalName.UiIsFree);
 		}

@@ -63,7 +63,7 @@ public partial class Keybindings : BControl
 			Visible = false;
 		}
 
-		if(UiStateManager.CurrentState != UiStateManager.State.PlaceInGame)
+		if(UiStateManager.CurrentState != UiStateManager.State.None)
 		{
 			Visible = false;
 		}

@@ -1,0 +1,8 @@
+public enum PartType
+{
+	Accessory,
+	Body,
+	Eyes,
+	HairStyle,
+	Outfit
+}

@@ -1,0 +1,14 @@
+using Godot;
+
+/// <summary>
+/// By inheriting from BCanvasLayer you also include access to singleton like global data AND all useful plugins.
+/// </summary>
+public partial class BCanvasLayer : CanvasLayer
+{
+    private Global _global;
+    private UiStateManager _uiStateManager;
+    private SoundPlayer _soundPlayer;
+    public SoundPlayer SoundPlayer => _soundPlayer ??= (SoundPlayer)GetNode("/root/SoundPlayer");
+    public Global Global => _global ??= (Global)GetNode("/root/Global");
+    public UiStateManager UiStateManager => _uiStateManager ??= (UiStateManager)GetNode("/root/UiStateManager");
+}

@@ -1,0 +1,8 @@
+using Godot;
+
+/// <summary>
+/// The one-shot timer that CreateTimer adds; whoever holds it frees it.
+/// </summary>
+public partial class BTimer : Timer
+{
+}

@@ -1,0 +1,5 @@
+public interface IBookStorage
+{
+    Godot.Collections.Array<BookStackItem> BookSlots { get; }
+    void UpdateSprites();
+}

@@ -1,0 +1,4 @@
+public interface IDeviceSaveAble
+{
+    void Save(Godot.Collections.Dictionary deviceSaveData);
+}

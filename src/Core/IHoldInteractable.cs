@@ -1,0 +1,6 @@
+public interface IHoldInteractable : IInteractable
+{
+    bool CanStart();
+    void Start();
+    void Stop();
+}

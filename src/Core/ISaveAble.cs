@@ -1,0 +1,4 @@
+public interface ISaveAble
+{
+    void Save(Godot.Collections.Dictionary globalSaveData);
+}

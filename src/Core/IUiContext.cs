@@ -1,0 +1,4 @@
+public interface IUiContext
+{
+    void CloseContext();
+}

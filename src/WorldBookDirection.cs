@@ -1,0 +1,7 @@
+public enum WorldBookDirection
+{
+	Up,
+	Down,
+	Left,
+	Right
+}
