@@ -6,6 +6,9 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ProjectPinocchio.Host")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ProjectPinocchio.Tests")]
+
 namespace Godot;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]

@@ -5,7 +5,7 @@ using SignalAttribute = Godot.SignalAttribute;
 using ToolAttribute = Godot.ToolAttribute;
 
 [ScriptPath("res://Core/BStaticBody2D.cs")]
-public partial class BStaticBody2D : Node2D
+public partial class BStaticBody2D : StaticBody2D
 {
 	private Global _global;
 	private UiStateManager _uiStateManager;
