@@ -38,7 +38,9 @@ public sealed class GameHost
         global.Name = "Global";
         root.AddChild(global);
         root.AddChild(SceneBuilder.Build<SoundPlayer>().Named("SoundPlayer"));
-        root.AddChild(SceneBuilder.Build<UiStateManager>().Named("UiStateManager"));
+        var uiStateManager = SceneBuilder.Build<UiStateManager>().Named("UiStateManager");
+        uiStateManager.ProcessMode = Node.ProcessModeEnum.Always;
+        root.AddChild(uiStateManager);
         root.AddChild(SceneBuilder.Build<SteamIntegration>().Named("SteamIntegration"));
         root.AddChild(ResourceLoader.Load<PackedScene>(Scenes.MainMenu).Instantiate().Named("MainMenu"));
         host.Frames(1);

@@ -232,7 +232,7 @@ public sealed class SceneBuilder
     }
 }
 
-internal static class NodeExtensions
+public static class NodeExtensions
 {
     public static IEnumerable<Node> PreOrderNodes(this Node node)
     {

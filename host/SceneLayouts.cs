@@ -61,6 +61,7 @@ public static class SceneLayouts
 
         Configure<SoundPlayer>((sound, _) =>
         {
+            sound.ProcessMode = Node.ProcessModeEnum.Always;
             foreach (var player in sound.GetChildren().OfType<AudioStreamPlayer>())
                 player.Length = player.Name.ToString().StartsWith("_song") ? 120 : 1;
         });
@@ -72,11 +73,11 @@ public static class SceneLayouts
                 Move(Field<Button>(menu, button), container);
             Field<LinkButton>(menu, "_steamLink").Text = "Steam store page";
             AddLabel(Field<Control>(menu, "_demoContainer"), "Demo version");
+            Move(Field<Verification>(Field<GameSaveSelection>(menu, "_gameSaveSelection"), "_verification"), menu);
         });
         Configure<GameSaveSelection>((selection, _) =>
         {
             Text(selection, "_startNewGameButton", "New Game");
-            Move(Field<Verification>(selection, "_verification"), selection.GetParent() ?? selection);
         });
         Configure<Verification>((verification, _) => AddLabel(verification, "Delete this save?"));
         Configure<SettingsMenu>((settings, _) =>
@@ -119,6 +120,7 @@ public static class SceneLayouts
             Move(shape, interactArea, "CollisionShape2D");
             RectShape(Field<Area2D>(player, "_mouseInteractArea"), 4, 4);
             SetField(player.BookStack, "_isPlayerStack", true);
+            player.BookStack.GetNode<CollisionShape2D>("CollisionShape2D").Disabled = true;
             var chat = builder.Add<CustomerChat>(player);
             CircleShape(Field<Area2D>(chat, "_area"), 100);
             foreach (var field in new[] { "_ripple", "_exclamationMark" })

@@ -188,7 +188,7 @@ public partial class BaseButton : Control
     public void SetPressed(bool pressed) => ButtonPressed = pressed;
 
     /// <summary>A click on the button, as the stand-in's pointer delivers it.</summary>
-    public void Click()
+    public virtual void Click()
     {
         if (Disabled) return;
         GrabFocus();
@@ -205,7 +205,7 @@ public partial class Button : BaseButton
     public Texture2D Icon { get; set; }
 }
 
-public partial class CheckButton : Button { }
+public partial class CheckButton : Button { public CheckButton() => ToggleMode = true; }
 public partial class CheckBox : Button { }
 public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; public string Uri { get; set; } = ""; }
 
@@ -225,6 +225,15 @@ public partial class OptionButton : Button
 
     public int GetItemId(int idx) => idx >= 0 && idx < _items.Count ? _items[idx].id : -1;
     public string GetItemText(int idx) => _items[idx].text;
+
+    /// <summary>A click picks the next item, as choosing it from the popup would.</summary>
+    public override void Click()
+    {
+        if (Disabled || _items.Count == 0) return;
+        base.Click();
+        Select((Selected + 1) % _items.Count);
+        EmitSignal(SignalName.ItemSelected, Selected);
+    }
 
     public void Select(int idx)
     {

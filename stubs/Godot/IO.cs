@@ -103,6 +103,12 @@ public partial class DirAccess : RefCounted
         return Error.Ok;
     }
 
+    public static Error MakeDirRecursiveAbsolute(string path)
+    {
+        Directory.CreateDirectory(ProjectSettings.GlobalizePath(path));
+        return Error.Ok;
+    }
+
     public static Error RemoveAbsolute(string path)
     {
         var file = ProjectSettings.GlobalizePath(path);

@@ -47,6 +47,13 @@ public static class Input
     /// <summary>Where the stand-in's mouse is, in global coordinates.</summary>
     public static Vector2 MousePosition { get; set; }
 
+    internal static void Reset()
+    {
+        Actions.Clear();
+        Keys.Clear();
+        MousePosition = Vector2.Zero;
+    }
+
     internal static void ParseInputEvent(InputEvent @event, ulong frame)
     {
         _frame = frame;

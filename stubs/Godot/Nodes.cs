@@ -252,6 +252,10 @@ public partial class SceneTree : MainLoop
     public SceneTree()
     {
         Current = this;
+        Deferred.Clear();
+        DeleteQueue.Clear();
+        World2D.Reset();
+        Input.Reset();
         Root = new Window { Name = "root" };
         Root.PropagateEnterTree(this);
         Root.PropagateReady();

@@ -152,13 +152,25 @@ public static class NavigationServer2D
 {
     public delegate void MapChangedEventHandler(Rid map);
     public static event MapChangedEventHandler MapChanged;
-    internal static void RaiseMapChanged() => MapChanged?.Invoke(new Rid(1));
+    internal static void RaiseMapChanged()
+    {
+        foreach (var handler in MapChanged?.GetInvocationList() ?? System.Array.Empty<Delegate>())
+            Node.SafeCall(() => ((MapChangedEventHandler)handler)(new Rid(1)));
+    }
+
+    internal static void Reset() => MapChanged = null;
 }
 
 internal static class World2D
 {
     internal static double PhysicsDelta = 1.0 / 60;
     private static string _regions = "";
+
+    internal static void Reset()
+    {
+        _regions = "";
+        NavigationServer2D.Reset();
+    }
 
     internal static void Step(SceneTree tree, double delta)
     {

@@ -74,6 +74,7 @@ public partial class GameSaveSelection : PanelContainer
             child.QueueFree();
         }
 
+        DirAccess.MakeDirRecursiveAbsolute(StaticValues.SaveFolder);
         using var da = DirAccess.Open(StaticValues.SaveFolder);
         var saves = da.GetFiles();
         Button firstSaveButton = null;
