@@ -126,7 +126,9 @@ public sealed class GameHost
         var buttons = VisibleButtons();
         if (text.StartsWith('#') && int.TryParse(text[1..], out var index))
             return index >= 1 && index <= buttons.Count ? buttons[index - 1] : null;
-        return buttons.LastOrDefault(b => string.Equals(ButtonText(b), text, StringComparison.OrdinalIgnoreCase));
+        bool Matches(BaseButton b) => string.Equals(ButtonText(b).Replace('\n', ' '), text, StringComparison.OrdinalIgnoreCase)
+                                      || string.Equals(ButtonText(b).Split('\n')[0], text, StringComparison.OrdinalIgnoreCase);
+        return buttons.LastOrDefault(Matches);
     }
 
     public bool Click(string text, bool right = false)
@@ -134,16 +136,10 @@ public sealed class GameHost
         if (Tree.Root.GuiDisableInput) return false;
         var button = FindButton(text);
         if (button == null) return false;
-        if (right)
-        {
-            var click = new InputEventMouseButton { Pressed = true, ButtonIndex = MouseButton.Right };
-            button.EmitSignal(Control.SignalName.GuiInput, click);
-        }
-        else
-        {
-            button.EmitSignal(Control.SignalName.MouseEntered);
-            button.Click();
-        }
+        button.EmitSignal(Control.SignalName.MouseEntered);
+        var click = new InputEventMouseButton { Pressed = true, ButtonIndex = right ? MouseButton.Right : MouseButton.Left };
+        button.EmitSignal(Control.SignalName.GuiInput, click);
+        if (!right) button.Click();
         Frames(1);
         return true;
     }
@@ -190,7 +186,7 @@ public sealed class GameHost
                 case BaseButton button when CanUse(button):
                     number++;
                     var state = (button.Disabled ? " (disabled)" : "") + (button.ToggleMode && button.ButtonPressed ? " (on)" : "");
-                    sb.AppendLine($"{(button == focus ? ">" : " ")}#{number} [{ButtonText(button)}]{state}");
+                    sb.AppendLine($"{(button == focus ? ">" : " ")}#{number} [{ButtonText(button).Replace('\n', ' ')}]{state}");
                     break;
             }
         }

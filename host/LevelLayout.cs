@@ -11,7 +11,10 @@ public static class ShopLayout
     public static void Build(Shop shop, SceneBuilder builder)
     {
         shop.OutdoorEntranceLocation.Position = new Vector2(0, 50);
-        shop.IndoorEntranceLocation.Position = new Vector2(1160, 170);
+        shop.IndoorEntranceLocation.Position = new Vector2(1160, 205);
+        var navigation = new NavigationPolygon();
+        navigation.AddOutline(RectPoly(new Node(), 320, 215, 1160, 107).Polygon);
+        Field<NavigationRegion2D>(shop, "_navRegion").NavigationPolygon = navigation;
         shop.WallArea.AddToGroup("Wall");
         RectPoly(shop.WallArea, 320, 40, 1160, 20);
         RectPoly(Field<Area2D>(shop, "_area"), 320, 200, 1160, 100);
@@ -39,6 +42,9 @@ public static class LevelLayout
     public static void Build(MainLevel level, SceneBuilder builder)
     {
         RectPoly(level.OutdoorArea, 1200, 300, 0, 150);
+        var street = new NavigationPolygon();
+        street.AddOutline(RectPoly(new Node(), 1200, 300, 0, 150).Polygon);
+        level.NavRegion.NavigationPolygon = street;
         level.ParkArea.Position = new Vector2(-450, 150);
         RectShape(level.ParkArea, 300, 300);
         level.Stefan.Position = new Vector2(1100, 100);
@@ -51,7 +57,7 @@ public static class LevelLayout
         }
         Points("_spawnLocationParent", (-580, 250), (580, 250));
         Points("_disappearLocationParent", (-590, 280), (590, 280));
-        Points("_shopLocationParent", (-40, 80), (40, 80));
+        Points("_shopLocationParent", (-150, 120), (150, 120));
         Points("_mapLocationParent", (-300, 200), (-100, 250), (100, 250), (300, 200));
 
         var player = builder.Instance<Player>(level, Scenes.Player, "Player");
@@ -59,6 +65,7 @@ public static class LevelLayout
         foreach (var node in new Node[] { level.Shop, level.Stefan, spawner, level.TimeManager }) Move(node, level);
 
         var placer = builder.Add<FurniturePlacer>(level);
+        placer.ProcessMode = Node.ProcessModeEnum.Always;
         RectShape(Field<Area2D>(placer, "_demolitionArea"), 4, 4);
         var menu = Field<FurniturePlacerMenu>(placer, "_menu");
         var items = Field<Godot.Collections.Array<ItemResource>>(menu, "_items");
@@ -68,10 +75,12 @@ public static class LevelLayout
         Text(menu, "_demolishButton", "Demolish");
         Text(menu, "_closeButton", "Close Build Menu");
 
-        var postman = builder.Instance<Postman>(level, Scenes.Postman, "Postman");
+        var characters = new Node2D { Name = "Characters" };
+        level.AddChild(characters);
+        var postman = builder.Instance<Postman>(characters, Scenes.Postman, "Postman");
         postman.Position = new Vector2(600, 60);
         postman.Set("_mainLevel", level);
-        Move(Field<Node2D>(postman, "_dropOffLocation"), level, "DropOffLocation").Position = new Vector2(40, 60);
+        Move(Field<Node2D>(postman, "_dropOffLocation"), level, "DropOffLocation").Position = new Vector2(80, 60);
 
         var outdoor = builder.Add<DoorTeleporter>(level, "OutdoorDoor");
         var indoor = builder.Add<DoorTeleporter>(level, "IndoorDoor");
@@ -86,6 +95,7 @@ public static class LevelLayout
         outdoor.Set("_destination", indoor);
         indoor.Set("_destination", outdoor);
         foreach (var door in new[] { outdoor, indoor }) Field<ColorRect>(door, "_panel").Modulate = new Color("00000000");
+        level.AddChild(new NavigationLink2D { Name = "ShopDoorLink", StartPosition = outdoor.Position, EndPosition = new Vector2(1160, 165) });
 
         var hideArea = builder.Add<HideArea>(level);
         hideArea.Position = new Vector2(590, 280);

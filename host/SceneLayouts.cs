@@ -114,15 +114,19 @@ public static class SceneLayouts
 
         Configure<Player>((player, builder) =>
         {
+            player.ProcessMode = Node.ProcessModeEnum.Always;
             var interactArea = Field<Area2D>(player, "_interactArea");
             var shape = Field<CollisionShape2D>(player, "_interactCollisionShape");
             shape.Shape = new CircleShape2D { Radius = 20 };
             Move(shape, interactArea, "CollisionShape2D");
             RectShape(Field<Area2D>(player, "_mouseInteractArea"), 4, 4);
+            Field<Area2D>(player, "_mouseInteractArea").Monitorable = false;
+            interactArea.Monitorable = false;
             SetField(player.BookStack, "_isPlayerStack", true);
             player.BookStack.GetNode<CollisionShape2D>("CollisionShape2D").Disabled = true;
             var chat = builder.Add<CustomerChat>(player);
             CircleShape(Field<Area2D>(chat, "_area"), 100);
+            Field<Area2D>(chat, "_area").Monitorable = false;
             foreach (var field in new[] { "_ripple", "_exclamationMark" })
                 Field<AnimatedSprite2D>(chat, field).LoopingAnimations.Add("default");
         });
@@ -227,7 +231,7 @@ public static class SceneLayouts
             if (furniture is Seat) RectPoly(furniture, size.X, size.Y);
             else RectShape(furniture, size.X, size.Y);
             if (furniture is Table or Shelf)
-                RectPoly(furniture.SmallDecoArea, size.X, size.Y);
+                RectShape(furniture.SmallDecoArea, size.X, size.Y);
             else
             {
                 furniture.SmallDecoArea.QueueFree();

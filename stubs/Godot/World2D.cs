@@ -116,7 +116,19 @@ public partial class NavigationAgent2D : Node
         }
     }
 
-    public Vector2 GetNextPathPosition() => _target;
+    /// <summary>The target, or, when it lies in another navigation region, the start of a link from this
+    /// region to that one (the path a navigation mesh with links would take).</summary>
+    public Vector2 GetNextPathPosition()
+    {
+        if (GetParent() is not Node2D owner || GetTree() == null) return _target;
+        var regions = GetTree().Root.PreOrder().OfType<NavigationRegion2D>().ToList();
+        var from = regions.FirstOrDefault(r => r.Contains(owner.GlobalPosition));
+        var to = regions.FirstOrDefault(r => r.Contains(_target));
+        if (from == null || to == null || from == to) return _target;
+        var link = GetTree().Root.PreOrder().OfType<NavigationLink2D>()
+            .FirstOrDefault(l => l.Enabled && from.Contains(l.ToGlobal(l.StartPosition)) && to.Contains(l.ToGlobal(l.EndPosition)));
+        return link == null ? _target : link.ToGlobal(link.StartPosition);
+    }
     public bool IsNavigationFinished() => Finished;
     public bool IsTargetReachable() => true;
 
@@ -129,7 +141,21 @@ public partial class NavigationAgent2D : Node
     }
 }
 
-public partial class NavigationPolygon : Resource { }
+public partial class NavigationPolygon : Resource
+{
+    private readonly List<Vector2[]> _outlines = new();
+    public void AddOutline(Vector2[] outline) => _outlines.Add(outline);
+    public int GetOutlineCount() => _outlines.Count;
+    public Vector2[] GetOutline(int idx) => _outlines[idx];
+}
+
+public partial class NavigationLink2D : Node2D
+{
+    public bool Enabled { get; set; } = true;
+    public bool Bidirectional { get; set; } = true;
+    public Vector2 StartPosition { get; set; }
+    public Vector2 EndPosition { get; set; }
+}
 
 public partial class NavigationRegion2D : Node2D
 {
@@ -146,6 +172,14 @@ public partial class NavigationRegion2D : Node2D
     }
 
     public bool IsBaking() => Baking;
+
+    internal bool Contains(Vector2 point)
+    {
+        if (NavigationPolygon == null) return false;
+        for (var i = 0; i < NavigationPolygon.GetOutlineCount(); i++)
+            if (Geometry2D.IsPointInPolygon(point, NavigationPolygon.GetOutline(i).Select(ToGlobal).ToArray())) return true;
+        return false;
+    }
 }
 
 public static class NavigationServer2D

@@ -46,7 +46,47 @@ public sealed class TestGame
         Host.Frames(2);
     }
 
-    /// <summary>Walks from the street through the shop's door.</summary>
+    /// <summary>Clicks "Continue" until the conversation ends.</summary>
+    public void FinishDialog()
+    {
+        while (Host.Click("Continue")) { }
+        Host.Frames(2);
+    }
+
+    /// <summary>A new game, through the door, past Stefan's first tutorial lines.</summary>
+    public void StartInShop(string name = "ANN")
+    {
+        NewGame(name);
+        EnterShop();
+        Host.Seconds(2);
+        FinishDialog();
+    }
+
+    /// <summary>Walks towards a point: across, then up or down.</summary>
+    public void WalkTo(Vector2 target)
+    {
+        var delta = target - Player.GlobalPosition;
+        if (Math.Abs(delta.X) > 1) Host.Hold(delta.X > 0 ? "player_step_right" : "player_step_left", Math.Abs(delta.X) / 75);
+        if (Math.Abs(delta.Y) > 1) Host.Hold(delta.Y > 0 ? "player_step_down" : "player_step_up", Math.Abs(delta.Y) / 75);
+    }
+
+    /// <summary>Buys an item in the build menu and places it at the position.</summary>
+    public Furniture Place(string item, Vector2 at)
+    {
+        Host.Tap("open_build_menu");
+        Click(item);
+        Host.MoveMouse(at);
+        Host.Frames(3);
+        var placer = Find<FurniturePlacer>();
+        var furniture = Field<Furniture>(placer, "_furniture");
+        Host.Tap("furniture_placer_accept");
+        Host.Seconds(0.5);
+        if (placer.IsActive) Host.Tap("furniture_placer_cancel");
+        Host.Seconds(1);
+        return furniture;
+    }
+
+    /// <summary>Walks through the shop's door.</summary>
     public void EnterShop()
     {
         Host.Hold("player_step_up", 1.6);
