@@ -36,20 +36,22 @@ public partial class Node2D : CanvasItem
 
     private (Vector2 origin, Vector2 scale) ParentTransform() => GetParent() switch
     {
-        Node2D parent => (parent.GlobalPosition, parent.GlobalScale),
+        Node2D parent => parent.GlobalTransform(),
         Control control => (control.GlobalPosition, Vector2.One),
         _ => (Vector2.Zero, Vector2.One)
     };
 
-    public Vector2 GlobalScale => GetParent() is Node2D parent ? parent.GlobalScale * Scale : Scale;
+    internal (Vector2 origin, Vector2 scale) GlobalTransform()
+    {
+        var (origin, scale) = ParentTransform();
+        return (origin + scale * Position, scale * Scale);
+    }
+
+    public Vector2 GlobalScale => GlobalTransform().scale;
 
     public Vector2 GlobalPosition
     {
-        get
-        {
-            var (origin, scale) = ParentTransform();
-            return origin + scale * Position;
-        }
+        get => GlobalTransform().origin;
         set
         {
             var (origin, scale) = ParentTransform();
@@ -57,7 +59,11 @@ public partial class Node2D : CanvasItem
         }
     }
 
-    public Vector2 ToGlobal(Vector2 localPoint) => GlobalPosition + GlobalScale * localPoint;
+    public Vector2 ToGlobal(Vector2 localPoint)
+    {
+        var (origin, scale) = GlobalTransform();
+        return origin + scale * localPoint;
+    }
 }
 
 public partial class Sprite2D : Node2D

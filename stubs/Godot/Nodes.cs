@@ -51,6 +51,7 @@ public partial class Node : GodotObject
     public Node GetChild(int index) => _children[index];
 
     public Array<Node> GetChildren(bool includeInternal = false) => new(_children);
+    internal List<Node> Children => _children;
 
     public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
     {
@@ -186,12 +187,18 @@ public partial class Node : GodotObject
         };
     }
 
-    internal IEnumerable<Node> PreOrder()
+    internal List<Node> PreOrder()
     {
-        yield return this;
-        foreach (var child in _children.ToList())
-            foreach (var node in child.PreOrder())
-                yield return node;
+        var result = new List<Node>();
+        var stack = new Stack<Node>();
+        stack.Push(this);
+        while (stack.Count > 0)
+        {
+            var node = stack.Pop();
+            result.Add(node);
+            for (var i = node._children.Count - 1; i >= 0; i--) stack.Push(node._children[i]);
+        }
+        return result;
     }
 
     public override string ToString() => $"{Name}:<{GetType().Name}>";
@@ -308,20 +315,20 @@ public partial class SceneTree : MainLoop
         {
             var @event = _inputQueue.Dequeue();
             Input.ParseInputEvent(@event, Frame);
-            foreach (var node in Root.PreOrder().Reverse().ToList())
+            foreach (var node in Enumerable.Reverse(Root.PreOrder()))
                 if (node.CanProcess()) Node.SafeCall(() => node._Input(@event));
             World2D.PickInput(this, @event);
         }
 
         EmitSignal(SignalName.PhysicsFrame);
         World2D.Step(this, delta);
-        foreach (var node in Root.PreOrder().ToList())
+        foreach (var node in Root.PreOrder())
             if (node.CanProcess()) Node.SafeCall(() => node._PhysicsProcess(delta));
         StepTimers(delta, true);
         Flush();
 
         EmitSignal(SignalName.ProcessFrame);
-        foreach (var node in Root.PreOrder().ToList())
+        foreach (var node in Root.PreOrder())
         {
             if (!node.CanProcess()) continue;
             Node.SafeCall(() => node._Process(delta));

@@ -18,17 +18,43 @@ public partial class CollisionShape2D : Node2D
 
     internal Vector2[] GlobalPolygon() => Shape switch
     {
-        RectangleShape2D r => new[] { new Vector2(-r.Size.X / 2, -r.Size.Y / 2), new Vector2(r.Size.X / 2, -r.Size.Y / 2), new Vector2(r.Size.X / 2, r.Size.Y / 2), new Vector2(-r.Size.X / 2, r.Size.Y / 2) }.Select(ToGlobal).ToArray(),
-        CircleShape2D c => Enumerable.Range(0, 16).Select(i => ToGlobal(new Vector2(MathF.Cos(i * MathF.PI / 8), MathF.Sin(i * MathF.PI / 8)) * c.Radius)).ToArray(),
+        RectangleShape2D r => Transform(new[] { new Vector2(-r.Size.X / 2, -r.Size.Y / 2), new Vector2(r.Size.X / 2, -r.Size.Y / 2), new Vector2(r.Size.X / 2, r.Size.Y / 2), new Vector2(-r.Size.X / 2, r.Size.Y / 2) }),
+        CircleShape2D c => Transform(Enumerable.Range(0, 16).Select(i => new Vector2(MathF.Cos(i * MathF.PI / 8), MathF.Sin(i * MathF.PI / 8)) * c.Radius).ToArray()),
         _ => System.Array.Empty<Vector2>()
     };
+
+    internal Shape GlobalShape()
+    {
+        var points = GlobalPolygon();
+        var (origin, scale) = GlobalTransform();
+        return Shape switch
+        {
+            RectangleShape2D => new Shape(points) { IsRect = true },
+            CircleShape2D c => new Shape(points) { Center = origin, Radius = c.Radius * Math.Max(scale.X, scale.Y) },
+            _ => new Shape(points)
+        };
+    }
+
+    internal Vector2[] Transform(Vector2[] points)
+    {
+        var (origin, scale) = GlobalTransform();
+        var result = new Vector2[points.Length];
+        for (var i = 0; i < points.Length; i++) result[i] = origin + scale * points[i];
+        return result;
+    }
 }
 
 public partial class CollisionPolygon2D : Node2D
 {
     public Vector2[] Polygon { get; set; } = System.Array.Empty<Vector2>();
     public bool Disabled { get; set; }
-    internal Vector2[] GlobalPolygon() => Polygon.Select(ToGlobal).ToArray();
+    internal Vector2[] GlobalPolygon()
+    {
+        var (origin, scale) = GlobalTransform();
+        var result = new Vector2[Polygon.Length];
+        for (var i = 0; i < Polygon.Length; i++) result[i] = origin + scale * Polygon[i];
+        return result;
+    }
 }
 
 public partial class CollisionObject2D : Node2D
@@ -36,12 +62,12 @@ public partial class CollisionObject2D : Node2D
     [Signal] public delegate void InputEventEventHandler(Node viewport, Godot.InputEvent @event, long shapeIdx);
     public bool InputPickable { get; set; }
 
-    internal List<Vector2[]> Shapes() => GetChildren().Select<Node, Vector2[]>(c => c switch
+    internal List<Shape> Shapes() => Children.Select(c => c switch
     {
-        CollisionShape2D { Disabled: false } s => s.GlobalPolygon(),
-        CollisionPolygon2D { Disabled: false } p => p.GlobalPolygon(),
+        CollisionShape2D { Disabled: false } s => s.GlobalShape(),
+        CollisionPolygon2D { Disabled: false } p => new Shape(p.GlobalPolygon()),
         _ => null
-    }).Where(p => p is { Length: > 0 }).ToList();
+    }).Where(p => p is { Points.Length: > 0 }).ToList();
 }
 
 public partial class PhysicsBody2D : CollisionObject2D { }
@@ -61,7 +87,7 @@ public partial class CharacterBody2D : PhysicsBody2D
 /// <summary>A tile layer: here only a static body made of its collision shapes (children).</summary>
 public partial class TileMapLayer : Node2D
 {
-    internal List<Vector2[]> Shapes() => GetChildren().OfType<CollisionPolygon2D>().Where(p => !p.Disabled).Select(p => p.GlobalPolygon()).ToList();
+    internal List<Shape> Shapes() => Children.OfType<CollisionPolygon2D>().Where(p => !p.Disabled).Select(p => new Shape(p.GlobalPolygon())).ToList();
 }
 
 public partial class Area2D : CollisionObject2D
@@ -121,11 +147,11 @@ public partial class NavigationAgent2D : Node
     public Vector2 GetNextPathPosition()
     {
         if (GetParent() is not Node2D owner || GetTree() == null) return _target;
-        var regions = GetTree().Root.PreOrder().OfType<NavigationRegion2D>().ToList();
+        var regions = World2D.Regions;
         var from = regions.FirstOrDefault(r => r.Contains(owner.GlobalPosition));
         var to = regions.FirstOrDefault(r => r.Contains(_target));
         if (from == null || to == null || from == to) return _target;
-        var link = GetTree().Root.PreOrder().OfType<NavigationLink2D>()
+        var link = World2D.Links
             .FirstOrDefault(l => l.Enabled && from.Contains(l.ToGlobal(l.StartPosition)) && to.Contains(l.ToGlobal(l.EndPosition)));
         return link == null ? _target : link.ToGlobal(link.StartPosition);
     }
@@ -195,9 +221,32 @@ public static class NavigationServer2D
     internal static void Reset() => MapChanged = null;
 }
 
+/// <summary>A shape in global coordinates: its outline, its bounding box, and what it is (an axis-aligned
+/// rectangle or a circle are tested exactly; any other outline as a polygon).</summary>
+internal sealed class Shape
+{
+    public readonly Vector2[] Points;
+    public readonly float MinX = float.MaxValue, MinY = float.MaxValue, MaxX = float.MinValue, MaxY = float.MinValue;
+    public bool IsRect;
+    public Vector2 Center;
+    public float Radius;
+
+    public Shape(Vector2[] points)
+    {
+        Points = points;
+        foreach (var p in points)
+        {
+            MinX = Math.Min(MinX, p.X); MinY = Math.Min(MinY, p.Y);
+            MaxX = Math.Max(MaxX, p.X); MaxY = Math.Max(MaxY, p.Y);
+        }
+    }
+}
+
 internal static class World2D
 {
     internal static double PhysicsDelta = 1.0 / 60;
+    internal static List<NavigationRegion2D> Regions = new();
+    internal static List<NavigationLink2D> Links = new();
     private static string _regions = "";
 
     internal static void Reset()
@@ -210,7 +259,9 @@ internal static class World2D
     {
         PhysicsDelta = delta;
         var nodes = tree.Root.PreOrder().ToList();
-        var regions = string.Join(",", nodes.OfType<NavigationRegion2D>().Select(r => r.GetHashCode()));
+        Regions = nodes.OfType<NavigationRegion2D>().ToList();
+        Links = nodes.OfType<NavigationLink2D>().ToList();
+        var regions = string.Join(",", Regions.Select(r => r.GetHashCode()));
         if (regions != _regions)
         {
             _regions = regions;
@@ -222,24 +273,56 @@ internal static class World2D
             region.EmitSignal(NavigationRegion2D.SignalName.BakeFinished);
         }
 
-        var bodies = nodes.Where(n => n is PhysicsBody2D or TileMapLayer).Cast<Node2D>()
-            .Select(b => (node: b, shapes: b is TileMapLayer t ? t.Shapes() : ((CollisionObject2D)b).Shapes())).ToList();
-        var areas = nodes.OfType<Area2D>().Select(a => (node: a, shapes: a.Shapes())).ToList();
-        foreach (var (area, shapes) in areas)
+        var objects = new List<(Node2D node, Shapes shapes)>();
+        foreach (var node in nodes)
         {
-            var newBodies = area.Monitoring ? bodies.Where(b => Overlap(shapes, b.shapes)).Select(b => b.node).ToList() : new List<Node2D>();
-            var newAreas = area.Monitoring ? areas.Where(a => a.node != area && a.node.Monitorable && Overlap(shapes, a.shapes)).Select(a => a.node).ToList() : new List<Area2D>();
+            if (node is TileMapLayer t) objects.Add((t, new Shapes(t.Shapes())));
+            else if (node is PhysicsBody2D or Area2D) objects.Add(((Node2D)node, new Shapes(((CollisionObject2D)node).Shapes())));
+        }
+        var grid = new System.Collections.Generic.Dictionary<(int, int), List<int>>();
+        for (var i = 0; i < objects.Count; i++)
+            foreach (var cell in objects[i].shapes.Cells())
+            {
+                if (!grid.TryGetValue(cell, out var list)) grid[cell] = list = new List<int>();
+                list.Add(i);
+            }
+
+        for (var i = 0; i < objects.Count; i++)
+        {
+            if (objects[i].node is not Area2D area) continue;
+            var shapes = objects[i].shapes;
+            var newBodies = new List<Node2D>();
+            var newAreas = new List<Area2D>();
+            if (area.Monitoring)
+            {
+                var candidates = new HashSet<int>();
+                foreach (var cell in shapes.Cells())
+                    if (grid.TryGetValue(cell, out var list)) candidates.UnionWith(list);
+                var ordered = candidates.ToList();
+                ordered.Sort();
+                foreach (var j in ordered)
+                {
+                    if (j == i || !Overlap(shapes, objects[j].shapes)) continue;
+                    if (objects[j].node is Area2D other) { if (other.Monitorable) newAreas.Add(other); }
+                    else newBodies.Add(objects[j].node);
+                }
+            }
             var oldBodies = area.Bodies;
             var oldAreas = area.Areas;
             area.Bodies = newBodies;
             area.Areas = newAreas;
-            foreach (var body in oldBodies.Except(newBodies).Where(GodotObject.IsInstanceValid).ToList())
+            if (oldBodies.Count == newBodies.Count && oldAreas.Count == newAreas.Count && oldBodies.SequenceEqual(newBodies) && oldAreas.SequenceEqual(newAreas)) continue;
+            var newBodySet = newBodies.ToHashSet();
+            var newAreaSet = newAreas.ToHashSet();
+            var oldBodySet = oldBodies.ToHashSet();
+            var oldAreaSet = oldAreas.ToHashSet();
+            foreach (var body in oldBodies.Where(b => !newBodySet.Contains(b) && GodotObject.IsInstanceValid(b)).ToList())
                 area.EmitSignal(Area2D.SignalName.BodyExited, body);
-            foreach (var other in oldAreas.Except(newAreas).Where(GodotObject.IsInstanceValid).ToList())
+            foreach (var other in oldAreas.Where(a => !newAreaSet.Contains(a) && GodotObject.IsInstanceValid(a)).ToList())
                 area.EmitSignal(Area2D.SignalName.AreaExited, other);
-            foreach (var body in newBodies.Except(oldBodies).ToList())
+            foreach (var body in newBodies.Where(b => !oldBodySet.Contains(b)).ToList())
                 area.EmitSignal(Area2D.SignalName.BodyEntered, body);
-            foreach (var other in newAreas.Except(oldAreas).ToList())
+            foreach (var other in newAreas.Where(a => !oldAreaSet.Contains(a)).ToList())
                 area.EmitSignal(Area2D.SignalName.AreaEntered, other);
         }
 
@@ -255,14 +338,59 @@ internal static class World2D
             var shapes = target.Shapes();
             for (var i = 0; i < shapes.Count; i++)
             {
-                if (!Geometry2D.IsPointInPolygon(mouse.Position, shapes[i])) continue;
+                if (!Geometry2D.IsPointInPolygon(mouse.Position, shapes[i].Points)) continue;
                 target.EmitSignal(CollisionObject2D.SignalName.InputEvent, tree.Root, @event, i);
                 break;
             }
         }
     }
 
-    private static bool Overlap(List<Vector2[]> a, List<Vector2[]> b) => a.Any(pa => b.Any(pb => Overlap(pa, pb)));
+    /// <summary>An object's shapes in global coordinates, with their bounding box.</summary>
+    private sealed class Shapes
+    {
+        public readonly List<Shape> Polygons;
+        public readonly float MinX = float.MaxValue, MinY = float.MaxValue, MaxX = float.MinValue, MaxY = float.MinValue;
+
+        private const float Cell = 64;
+
+        public IEnumerable<(int, int)> Cells()
+        {
+            if (Polygons.Count == 0) yield break;
+            for (var x = (int)MathF.Floor(MinX / Cell); x <= (int)MathF.Floor(MaxX / Cell); x++)
+                for (var y = (int)MathF.Floor(MinY / Cell); y <= (int)MathF.Floor(MaxY / Cell); y++)
+                    yield return (x, y);
+        }
+
+        public Shapes(List<Shape> polygons)
+        {
+            Polygons = polygons;
+            foreach (var p in polygons)
+            {
+                MinX = Math.Min(MinX, p.MinX); MinY = Math.Min(MinY, p.MinY);
+                MaxX = Math.Max(MaxX, p.MaxX); MaxY = Math.Max(MaxY, p.MaxY);
+            }
+        }
+    }
+
+    private static bool Overlap(Shapes a, Shapes b) =>
+        a.Polygons.Count > 0 && b.Polygons.Count > 0 && a.MinX <= b.MaxX && b.MinX <= a.MaxX && a.MinY <= b.MaxY && b.MinY <= a.MaxY &&
+        a.Polygons.Any(pa => b.Polygons.Any(pb => Overlap(pa, pb)));
+
+    private static bool Overlap(Shape a, Shape b)
+    {
+        if (a.MinX >= b.MaxX || b.MinX >= a.MaxX || a.MinY >= b.MaxY || b.MinY >= a.MaxY) return false;
+        if (a.IsRect && b.IsRect) return true;
+        if (a.Radius > 0 && b.Radius > 0) return a.Center.DistanceTo(b.Center) < a.Radius + b.Radius;
+        if (a.Radius > 0 && b.IsRect) return CircleRect(a, b);
+        if (b.Radius > 0 && a.IsRect) return CircleRect(b, a);
+        return Overlap(a.Points, b.Points);
+    }
+
+    private static bool CircleRect(Shape circle, Shape rect)
+    {
+        var nearest = new Vector2(Math.Clamp(circle.Center.X, rect.MinX, rect.MaxX), Math.Clamp(circle.Center.Y, rect.MinY, rect.MaxY));
+        return nearest.DistanceTo(circle.Center) < circle.Radius;
+    }
 
     private static bool Overlap(Vector2[] a, Vector2[] b)
     {

@@ -62,6 +62,32 @@ public sealed class TestGame
         FinishDialog();
     }
 
+    /// <summary>A new game past the tutorial, with a cash register and a shelf in the shop.</summary>
+    public (CashRegister register, Shelf shelf) SetUpShop()
+    {
+        StartInShop();
+        Global.Level.Stefan.SetNextTutorial(Stefan.Tutorial.Finished);
+        var register = (CashRegister)Place("Cash Register", new Vector2(1100, 100));
+        var shelf = (Shelf)Place("Shelf", new Vector2(1220, 60));
+        return (register, shelf);
+    }
+
+    /// <summary>Orders units of the first book in the cash register's menu.</summary>
+    public BookMenuItem Order(int units)
+    {
+        WalkTo(new Vector2(1100, 125));
+        Host.Tap("gamepad_interact");
+        Host.Frames(2);
+        var item = Tree.Root.PreOrderNodes().OfType<BookMenuItem>().First(b => b.IsVisibleInTree());
+        for (var i = 0; i < units; i++) Click(item.Text);
+        Click("Place Order");
+        Host.Frames(2);
+        return item;
+    }
+
+    public List<BookStack> Stacks => Global.Level.GetChildren().OfType<BookStack>().Where(GodotObject.IsInstanceValid).ToList();
+    public int Carried => Player.BookStack.Books.Count(b => b.Book != null);
+
     /// <summary>Walks towards a point: across, then up or down.</summary>
     public void WalkTo(Vector2 target)
     {
