@@ -85,6 +85,69 @@ public sealed class TestGame
         return item;
     }
 
+    /// <summary>Waits for the delivery of an order, carries it in and quick-moves it onto the shelf at (1220, 60).</summary>
+    public void CarryOrderToShelf()
+    {
+        Host.Seconds(20);
+        WalkTo(new Vector2(1160, 200));
+        Host.Seconds(1);
+        foreach (var stack in Stacks.ToList())
+        {
+            WalkTo(stack.GlobalPosition + new Vector2(0, 14));
+            while (GodotObject.IsInstanceValid(stack) && Carried < 4) Host.Tap("gamepad_interact");
+        }
+        WalkTo(new Vector2(0, 30));
+        Host.Seconds(1);
+        WalkTo(new Vector2(1220, 80));
+        Host.Tap("gamepad_interact");
+        for (var i = 1; i <= 4; i++) Host.Click($"#{i}", right: true);
+        Host.Tap("escape");
+        Host.Frames(2);
+    }
+
+    /// <summary>Holds at the cash register until the shop opens.</summary>
+    public void OpenShop()
+    {
+        WalkTo(new Vector2(1100, 125));
+        Host.Hold("hold_interaction", 3.2);
+    }
+
+    /// <summary>Jumps the clock to 17:00 (F2, as a debug build allows) and goes through the end-of-day screens.</summary>
+    public void EndDay(int unlock = 0)
+    {
+        Host.PressKey(Godot.Key.F2, true);
+        Host.PressKey(Godot.Key.F2, false);
+        Host.Seconds(1);
+        Click("Ok");
+        Host.Seconds(0.5);
+        if (unlock > 0) Click($"#{unlock + 1}");
+        if (Host.FindButton("Ok") != null) Click("Ok");
+        Host.Seconds(0.5);
+    }
+
+    /// <summary>Waits (up to a limit) until the condition holds.</summary>
+    public bool WaitFor(Func<bool> condition, double seconds)
+    {
+        for (var t = 0.0; t < seconds; t += 0.25)
+        {
+            if (condition()) return true;
+            Host.Seconds(0.25);
+        }
+        return condition();
+    }
+
+    /// <summary>Serves the customer at the cash register from behind it, giving the exact change.</summary>
+    public void Serve()
+    {
+        WalkTo(new Vector2(1100, 80));
+        Host.Tap("hold_interaction");
+        var screen = Find<SellScreen>();
+        var change = Field<int>(screen, "_changeNeeded");
+        foreach (var (coin, name) in new[] { (5, "Five"), (2, "Two"), (1, "One") })
+            for (; change >= coin; change -= coin) Click(name);
+        Host.Frames(2);
+    }
+
     public List<BookStack> Stacks => Global.Level.GetChildren().OfType<BookStack>().Where(GodotObject.IsInstanceValid).ToList();
     public int Carried => Player.BookStack.Books.Count(b => b.Book != null);
 

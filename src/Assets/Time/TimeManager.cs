@@ -28,8 +28,8 @@ public partial class TimeManager : BNode, ISaveAble
 	private int _day = 1;
 	private bool _hasFiredClosingSoonMessage = false;
 
-	public int Hour => (int)(Time / _inGameToRealMinuteDuration) % MinutesPerDay / MinutesPerHour;
-	public int Minute => (int)(Time / _inGameToRealMinuteDuration) % MinutesPerDay % MinutesPerHour;
+	public int Hour => (int)System.Math.Round(Time / _inGameToRealMinuteDuration) % MinutesPerDay / MinutesPerHour;
+	public int Minute => (int)System.Math.Round(Time / _inGameToRealMinuteDuration) % MinutesPerDay % MinutesPerHour;
 	public int Day => _day;
 
 
