@@ -109,19 +109,20 @@ public sealed class TestGame
     public void OpenShop()
     {
         WalkTo(new Vector2(1100, 125));
-        Host.Hold("hold_interaction", 3.2);
+        Host.Hold("hold_interaction", 3.05);
     }
 
     /// <summary>Jumps the clock to 17:00 (F2, as a debug build allows) and goes through the end-of-day screens.</summary>
-    public void EndDay(int unlock = 0)
+    public void EndDay(bool closeReleases = true, bool closeReport = true)
     {
         Host.PressKey(Godot.Key.F2, true);
         Host.PressKey(Godot.Key.F2, false);
         Host.Seconds(1);
+        if (!closeReport) return;
         Click("Ok");
         Host.Seconds(0.5);
-        if (unlock > 0) Click($"#{unlock + 1}");
-        if (Host.FindButton("Ok") != null) Click("Ok");
+        if (!closeReleases) return;
+        Click("Ok");
         Host.Seconds(0.5);
     }
 
