@@ -201,7 +201,7 @@ public partial class Player : BCharacterBody2D, ISaveAble
             {
                 if (node2D is Shelf shelf)
                 {
-                    FollowingNpc.TargetShelf(shelf);
+                    FollowingNpc.TargetShelf(shelf, true);
                     StopNpcFollowing(FollowingNpc);
                     break;
                 }
