@@ -71,6 +71,7 @@ public static class LevelLayout
         var items = Field<Godot.Collections.Array<ItemResource>>(menu, "_items");
         foreach (var item in Scenes.Items.Where(i => !UpgradeItems.Contains(i.name)))
             items.Add(ResourceLoader.Load<ItemResource>(item.path));
+        Move(Field<UnlockingFurnitureMenu>(menu, "_unlockingFurnitureMenu"), menu.GetParent());
         Text(menu, "_moveButton", "Move");
         Text(menu, "_demolishButton", "Demolish");
         Text(menu, "_closeButton", "Close Build Menu");
