@@ -296,6 +296,9 @@ public static class SceneLayouts
             Text(menu, "_addChapterButton", "Add Chapter");
             Text(menu, "_coverButton", "Cover");
             Text(menu, "_publishButton", "Publish");
+            var panel = Field<Control>(menu, "_bookPanel");
+            foreach (var field in new[] { "_titleLabel", "_coverTextureRect", "_chaptersContainer", "_titleButton", "_addChapterButton", "_coverButton", "_publishButton" })
+                Move(Field<Control>(menu, field), panel);
         });
         Configure<TitleSelector>((selector, builder) =>
         {

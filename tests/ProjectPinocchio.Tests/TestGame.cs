@@ -1,3 +1,4 @@
+global using ProjectPinocchio.Host;
 using Godot;
 using ProjectPinocchio.Host;
 using Xunit;
