@@ -267,11 +267,13 @@ internal static class World2D
             _regions = regions;
             NavigationServer2D.RaiseMapChanged();
         }
-        foreach (var region in nodes.OfType<NavigationRegion2D>().Where(r => r.Baking && r.BakeFrame < tree.Frame))
+        var baked = nodes.OfType<NavigationRegion2D>().Where(r => r.Baking && r.BakeFrame < tree.Frame).ToList();
+        foreach (var region in baked)
         {
             region.Baking = false;
             region.EmitSignal(NavigationRegion2D.SignalName.BakeFinished);
         }
+        if (baked.Count > 0) NavigationServer2D.RaiseMapChanged();
 
         var objects = new List<(Node2D node, Shapes shapes)>();
         foreach (var node in nodes)
