@@ -102,7 +102,9 @@ public static class LevelLayout
         hideArea.Position = new Vector2(590, 280);
         RectShape(hideArea, 20, 20);
 
-        var duck = builder.Instance<Duck>(level, Scenes.ItemPath("Duck").Replace(".tres", ".tscn"), "Duck");
+        var streetItems = new Node2D { Name = "StreetItems" };
+        level.AddChild(streetItems);
+        var duck = builder.Instance<Duck>(streetItems, Scenes.ItemPath("Duck").Replace(".tres", ".tscn"), "Duck");
         duck.Position = new Vector2(300, 250);
 
         var letters = builder.Add<InspirationSpawner>(level);

@@ -74,6 +74,9 @@ public static class SceneLayouts
             Field<LinkButton>(menu, "_steamLink").Text = "Steam store page";
             AddLabel(Field<Control>(menu, "_demoContainer"), "Demo version");
             Move(Field<Verification>(Field<GameSaveSelection>(menu, "_gameSaveSelection"), "_verification"), menu);
+            var overlay = new CanvasLayer { Name = "Transition" };
+            menu.AddChild(overlay);
+            Move(Field<SceneTransition>(menu, "_sceneTransition"), overlay);
         });
         Configure<GameSaveSelection>((selection, _) =>
         {

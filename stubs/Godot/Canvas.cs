@@ -18,6 +18,7 @@ public partial class CanvasItem : Node
         for (Node node = this; node != null; node = node.GetParent())
         {
             if (node is CanvasItem { Visible: false } || node is CanvasLayer { Visible: false }) return false;
+            if (node is CanvasLayer) break;
         }
         return IsInsideTree();
     }
