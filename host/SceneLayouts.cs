@@ -63,7 +63,7 @@ public static class SceneLayouts
         {
             sound.ProcessMode = Node.ProcessModeEnum.Always;
             foreach (var player in sound.GetChildren().OfType<AudioStreamPlayer>())
-                player.Length = player.Name.ToString().StartsWith("_song") ? 120 : 1;
+                if (player.Name.ToString().StartsWith("_song")) player.Length = 120;
         });
 
         Configure<MainMenu>((menu, _) =>

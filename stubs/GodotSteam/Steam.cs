@@ -1,7 +1,7 @@
 // Stand-in for the GodotSteam plug-in (Steam's sign-in, store and stats service), which no
 // package serves. Only the members the game calls: init always succeeds, stats and achievements
-// are kept in memory, the persona name comes from PINOCCHIO_STEAM_NAME or the login name, and
-// the store overlay only prints that it would open.
+// are kept in memory (a new achievement is printed), the persona name comes from PINOCCHIO_STEAM_NAME
+// or the login name, and the store overlay only prints that it would open.
 using System;
 using System.Collections.Generic;
 using Godot;
@@ -32,6 +32,7 @@ public static class Steam
 
     public static SteamInitResult SteamInit(bool retrieveStats = true)
     {
+        CurrentStatsReceived = null;
         if (retrieveStats && Engine.GetMainLoop() is SceneTree tree)
         {
             void RaiseStatsReceived()
@@ -67,7 +68,7 @@ public static class Steam
 
     public static bool SetAchievement(string achievementName)
     {
-        Achievements.Add(achievementName);
+        if (Achievements.Add(achievementName)) GD.Print($"Steam: achievement {achievementName} set");
         return true;
     }
 
