@@ -97,6 +97,8 @@ public class MiscTests
             Assert.Equal(1, printed.Split('\n').Count(l => l == "Steam Stats Loaded"));
 
             game.NewGame();
+            Steam.SetStatInt("fantasy_completion", 0);
+            Steam.SetStatInt("scifi_completion", 0);
             var fantasy = game.Global.BookLoader.AllBookResources.First(b => b.Genre == Book.Genre.Fantasy);
             game.Global.EventBus.EmitSignal(EventBus.SignalName.BookSold, fantasy, 10);
             Assert.Equal(1, Steam.GetStatInt("fantasy_completion"));
@@ -104,7 +106,7 @@ public class MiscTests
             game.Global.IsOffSteam = true;
             var scifi = game.Global.BookLoader.AllBookResources.First(b => b.Genre == Book.Genre.SciFi);
             game.Global.EventBus.EmitSignal(EventBus.SignalName.BookSold, scifi, 10);
-            Assert.NotEqual(1, Steam.GetStatInt("scifi_completion"));
+            Assert.Equal(0, Steam.GetStatInt("scifi_completion"));
         }
         finally
         {
