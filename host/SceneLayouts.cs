@@ -200,6 +200,7 @@ public static class SceneLayouts
             Move(Field<CollisionShape2D>(npc, "_clickAreaCollision"), Field<Area2D>(npc, "_clickArea"));
             Field<CollisionShape2D>(npc, "_clickAreaCollision").Shape = new RectangleShape2D { Size = new Vector2(16, 24) };
             CircleShape(Field<Area2D>(npc, "_directionSignVicinity"), 60);
+            Field<Area2D>(npc, "_directionSignVicinity").Monitorable = false;
             Field<AnimatedSprite2D>(npc, "_bubble").LoopingAnimations.Add("need_help");
         });
         Configure<ScriptedNpc>((npc, _) =>

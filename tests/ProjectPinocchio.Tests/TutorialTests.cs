@@ -77,3 +77,86 @@ public class TutorialTests
         Assert.Equal(UiStateManager.State.None, game.Ui.CurrentState);
     }
 }
+
+public class VisitTests
+{
+    private static void Talk(TestGame game, Node2D to)
+    {
+        game.WalkTo(to.GlobalPosition + new Vector2(0, 20));
+        game.Host.MoveMouse(to.GlobalPosition);
+        game.Host.MouseClick();
+    }
+
+    [Fact]
+    public void StefanVisitsEveryFourthDayForOneChat()
+    {
+        var game = new TestGame();
+        var (register, _) = game.SetUpShop();
+        var stefan = game.Global.Level.Stefan;
+        game.Host.Seconds(2);
+        for (var day = 1; day <= 2; day++)
+        {
+            game.OpenShop();
+            game.EndDay();
+            game.Host.Seconds(2);
+            Assert.False(stefan.Visible);
+        }
+        game.OpenShop();
+        game.EndDay();
+        game.Host.Seconds(2);
+        Assert.True(stefan.Visible);
+        Assert.True(stefan.GlobalPosition.DistanceTo(register.GlobalPosition) < 20);
+        Assert.True(TestGame.Field<AnimatedSprite2D>(stefan, "_bubble").Visible);
+
+        Talk(game, stefan);
+        Assert.Contains("The shop is looking lovely!", game.Host.Screen());
+        game.FinishDialog();
+        Talk(game, stefan);
+        Assert.Equal(UiStateManager.State.None, game.Ui.CurrentState);
+
+        game.OpenShop();
+        game.Host.Seconds(2);
+        Assert.False(stefan.Visible);
+        for (var day = 5; day <= 7; day++)
+        {
+            game.EndDay();
+            game.Host.Seconds(2);
+            Assert.False(stefan.Visible);
+            game.OpenShop();
+        }
+        game.EndDay();
+        game.Host.Seconds(2);
+        Assert.True(stefan.Visible);
+        Talk(game, stefan);
+        Assert.Contains("Sell every book of a genre to complete it.", game.Host.Screen());
+    }
+
+    [Fact]
+    public void AScriptedCharacterWaitsToTalkAndLeavesAfterEveryFourthChat()
+    {
+        var game = new TestGame();
+        game.SetUpShop();
+        var alice = game.Find<ScriptedNpc>();
+        for (var day = 0; day < 6 && !alice.CanInteract; day++)
+        {
+            game.OpenShop();
+            game.EndDay();
+            game.WaitFor(() => alice.CanInteract, 30);
+        }
+        Assert.True(alice.CanInteract);
+        Assert.Equal("Alice", alice.CharacterName);
+        game.WalkTo(new Vector2(1160, 200));
+        game.Host.Seconds(1);
+
+        for (var chat = 1; chat <= 4; chat++)
+        {
+            Assert.True(alice.CanInteract);
+            Talk(game, alice);
+            Assert.Contains("Alice", game.Host.Screen());
+            game.FinishDialog();
+            Assert.Equal(chat + 1, alice.DialogueNumber);
+        }
+        Assert.False(alice.CanInteract);
+        Assert.True(TestGame.Field<Sprite2D>(alice, "_emoteSprite").Visible);
+    }
+}
