@@ -134,4 +134,74 @@ public class CustomerTests
 
         Assert.Equal("WalkToShop", Intention(npc));
     }
+
+    private static (TestGame game, List<CustomerChatBar> bars) StartChatGame()
+    {
+        var (game, _, _) = OpenShopWithBooks(2);
+        game.WalkTo(new Vector2(1160, 200));
+        game.Host.Seconds(1);
+        game.WalkTo(new Vector2(0, 180));
+        Assert.True(game.WaitFor(() => Npcs(game).Count(n => n.CanWalkToShop() && n.GlobalPosition.DistanceTo(game.Player.GlobalPosition) < 90) >= 2, 60));
+        game.Host.Tap("start_customer_chat");
+        game.Host.Seconds(1.2);
+        Assert.Equal(UiStateManager.State.CustomerChatWindow, game.Ui.CurrentState);
+        var chat = game.Find<CustomerChatGame>();
+        var bars = new[] { "_oneBar", "_twoBar", "_threeBar", "_fourBar" }.Select(f => TestGame.Field<CustomerChatBar>(chat, f)).Where(b => b.Visible).ToList();
+        return (game, bars);
+    }
+
+    [Fact]
+    public void TheCustomerChatGameSendsItsWinnersToTheShop()
+    {
+        var (game, bars) = StartChatGame();
+        Assert.InRange(bars.Count, 2, 4);
+        Assert.All(bars, b => Assert.True(b.Npc.IsFrozen));
+        Assert.Same(bars[0].Npc.Portrait.Skin, TestGame.Field<TextureRect>(TestGame.Field<GameNpcPortrait>(bars[0], "_gameNpcPortrait"), "_skin").Texture);
+        var keys = new[] { "customer_chat_npc_one", "customer_chat_npc_two", "customer_chat_npc_three", "customer_chat_npc_four" };
+        game.Click("Start");
+        for (var frame = 0; frame < 5.2 * 60; frame += 2)
+        {
+            if (TestGame.Field<VSlider>(bars[0], "_slider").Value < 90) game.Host.Tap(keys[0]);
+            else game.Host.Frames(2);
+        }
+        game.Host.Seconds(0.5);
+
+        Assert.Equal("WalkToShop", Intention(bars[0].Npc));
+        Assert.NotEqual("WalkToShop", Intention(bars[1].Npc));
+        game.Host.Seconds(2.5);
+        Assert.Equal(UiStateManager.State.None, game.Ui.CurrentState);
+    }
+
+    [Fact]
+    public void CancellingTheChatGameUnfreezesTheWalkers()
+    {
+        var (game, bars) = StartChatGame();
+        game.Click("Cancel");
+
+        Assert.Equal(UiStateManager.State.None, game.Ui.CurrentState);
+        Assert.All(bars, b => Assert.False(b.Npc.IsFrozen));
+    }
+
+    [Fact]
+    public void ASelfCheckoutLetsCustomersPayByThemselves()
+    {
+        var game = new TestGame();
+        game.SetUpShop();
+        game.Global.EventBus.EmitSignal(EventBus.SignalName.UnlockSelfCheckout);
+        game.Host.Frames(2);
+        game.Click("Close");
+        game.Host.Frames(2);
+        var checkout = (SelfCheckout)game.Place("Self Checkout", new Vector2(1280, 150));
+        game.Order(4);
+        game.CarryOrderToShelf();
+        var sold = 0;
+        game.Global.EventBus.BookSold += (_, _) => sold++;
+        game.OpenShop();
+        game.WalkTo(new Vector2(1040, 170));
+        var money = game.Player.AccountBalance;
+
+        Assert.True(game.WaitFor(() => sold > 0, 150));
+        Assert.True(game.Player.AccountBalance > money);
+        Assert.Null(game.Global.Level.Shop.GetCashRegister().CurrentCustomer);
+    }
 }

@@ -32,6 +32,8 @@ public class ShopDayTests
         Assert.True(game.WaitFor(() => time.Hour == 16, 200));
         game.Host.Frames(2);
         Assert.Contains("Shop closing soon!", game.Host.Screen());
+        Assert.Contains($"£{game.Player.AccountBalance}", game.Host.Screen());
+        Assert.Contains("Day 1", game.Host.Screen());
         Assert.True(game.WaitFor(() => !shop.IsShopOpen, 25));
         game.Host.Seconds(1);
 
