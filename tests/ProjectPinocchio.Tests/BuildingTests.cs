@@ -83,6 +83,13 @@ public class BuildingTests
         game.Host.Tap("furniture_placer_cancel");
         game.Host.Frames(3);
 
+        var left = game.Place("Wall", new Vector2(1040, 100));
+        var right = game.Place("Wall", new Vector2(1056, 100));
+        game.Host.Frames(2);
+        Assert.True(TestGame.Field<Sprite2D>(left, "_rightConnector").Visible);
+        Assert.True(TestGame.Field<Sprite2D>(right, "_leftConnector").Visible);
+        Assert.False(TestGame.Field<Sprite2D>(left, "_leftConnector").Visible);
+
         game.WalkTo(new Vector2(1160, 200));
         game.Host.Seconds(1);
         var chair = Blueprint(game, "Chair", new Vector2(100, 150));

@@ -1,6 +1,5 @@
 global using ProjectPinocchio.Host;
 using Godot;
-using ProjectPinocchio.Host;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
