@@ -159,6 +159,10 @@ public class CustomerTests
         Assert.Same(bars[0].Npc.Portrait.Skin, TestGame.Field<TextureRect>(TestGame.Field<GameNpcPortrait>(bars[0], "_gameNpcPortrait"), "_skin").Texture);
         var keys = new[] { "customer_chat_npc_one", "customer_chat_npc_two", "customer_chat_npc_three", "customer_chat_npc_four" };
         game.Click("Start");
+        var sound = game.Find<SoundPlayer>();
+        game.Host.Frames(40);
+        Assert.True(TestGame.Field<AudioStreamPlayer>(sound, "_miniGameMusic").Playing);
+        Assert.False(TestGame.Field<AudioStreamPlayer>(sound, "_songOne").Playing);
         for (var frame = 0; frame < 5.2 * 60; frame += 2)
         {
             if (TestGame.Field<VSlider>(bars[0], "_slider").Value < 90) game.Host.Tap(keys[0]);

@@ -13,6 +13,10 @@ public class MainMenuTests
         game.Host.Seconds(1);
 
         Assert.NotNull(game.Global.Level);
+        var books = game.Global.BookLoader.AllBookResources;
+        Assert.Equal(100, books.Count);
+        Assert.All(books.GroupBy(b => b.Genre), g => Assert.Equal(StaticValues.BooksInGenre, g.Count()));
+        Assert.Equal(64, books[0].AllTextures.GetWidth());
         Assert.False(GodotObject.IsInstanceValid(game.Tree.Root.GetNodeOrNull("MainMenu")));
         Assert.True(game.Find<CharacterCreator>().Visible);
         Assert.Equal(UiStateManager.State.CharacterCreator, game.Ui.CurrentState);

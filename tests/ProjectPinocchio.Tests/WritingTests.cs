@@ -102,6 +102,10 @@ public class WritingTests
         var meter = game.Player.InspirationMeter;
         game.Click("New Book");
         game.Click("Title");
+        var words = File.ReadAllLines(Path.Combine("..", "..", "..", "..", "..", "src", "Assets", "Items", "Workstation", "AdjectivesNouns.txt"));
+        var offered = TestGame.Field<Control>(game.Find<TitleSelector>(), "_randomWordContainer").GetChildren().OfType<Button>().Where(b => b.IsVisibleInTree()).ToList();
+        Assert.Equal(8, offered.Count);
+        Assert.All(offered, b => Assert.Contains(b.Text, words));
         game.Host.Type("The Shelf Life");
         game.Click("Save Title");
         Assert.Contains("The Shelf Life", game.Host.Screen());
