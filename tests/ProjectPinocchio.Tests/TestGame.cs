@@ -14,7 +14,12 @@ public sealed class TestGame
 
     public TestGame(string userDir = null)
     {
-        UserDir = userDir ?? Directory.CreateTempSubdirectory("pinocchio-").FullName;
+        if (userDir == null)
+        {
+            userDir = Directory.CreateTempSubdirectory("pinocchio-").FullName;
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(userDir, true);
+        }
+        UserDir = userDir;
         System.Environment.SetEnvironmentVariable("PINOCCHIO_USER_DIR", UserDir);
         GD.Random = new Random(7);
         Host = GameHost.Start();
