@@ -27,7 +27,6 @@ public partial class CanvasItem : Node
 public partial class CanvasLayer : Node
 {
     public bool Visible { get; set; } = true;
-    public int Layer { get; set; } = 1;
 }
 
 public partial class Node2D : CanvasItem
@@ -47,8 +46,6 @@ public partial class Node2D : CanvasItem
         var (origin, scale) = ParentTransform();
         return (origin + scale * Position, scale * Scale);
     }
-
-    public Vector2 GlobalScale => GlobalTransform().scale;
 
     public Vector2 GlobalPosition
     {
@@ -93,7 +90,6 @@ public partial class Curve2D : Resource { }
 public partial class Control : CanvasItem
 {
     [Signal] public delegate void FocusEnteredEventHandler();
-    [Signal] public delegate void FocusExitedEventHandler();
     [Signal] public delegate void MouseEnteredEventHandler();
     [Signal] public delegate void GuiInputEventHandler(InputEvent @event);
 
@@ -122,13 +118,10 @@ public partial class Control : CanvasItem
     {
         var viewport = GetTree()?.Root;
         if (viewport == null || viewport.FocusOwner == this) return;
-        var previous = viewport.FocusOwner;
         viewport.FocusOwner = this;
-        if (IsInstanceValid(previous)) previous.EmitSignal(SignalName.FocusExited);
         EmitSignal(SignalName.FocusEntered);
     }
 
-    public bool HasFocus() => GetTree()?.Root.FocusOwner == this;
 }
 
 public partial class Container : Control { }
@@ -136,9 +129,7 @@ public partial class BoxContainer : Container { }
 public partial class HBoxContainer : BoxContainer { }
 public partial class VBoxContainer : BoxContainer { }
 public partial class PanelContainer : Container { }
-public partial class MarginContainer : Container { }
 public partial class GridContainer : Container { public int Columns { get; set; } = 1; }
-public partial class Panel : Control { }
 public partial class ColorRect : Control { public Color Color { get; set; } = Colors.White; }
 public partial class TextureRect : Control { public Texture2D Texture { get; set; } }
 public partial class Label : Control { public string Text { get; set; } = ""; }
@@ -213,8 +204,7 @@ public partial class Button : BaseButton
 }
 
 public partial class CheckButton : Button { public CheckButton() => ToggleMode = true; }
-public partial class CheckBox : Button { }
-public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; public string Uri { get; set; } = ""; }
+public partial class LinkButton : BaseButton { public string Text { get; set; } = ""; }
 
 public partial class OptionButton : Button
 {
@@ -222,7 +212,6 @@ public partial class OptionButton : Button
 
     private readonly System.Collections.Generic.List<(string text, int id)> _items = new();
     public int Selected { get; private set; } = -1;
-    public int ItemCount => _items.Count;
 
     public void AddItem(string label, int id = -1)
     {
@@ -231,7 +220,6 @@ public partial class OptionButton : Button
     }
 
     public int GetItemId(int idx) => idx >= 0 && idx < _items.Count ? _items[idx].id : -1;
-    public string GetItemText(int idx) => _items[idx].text;
 
     /// <summary>A click picks the next item, as choosing it from the popup would.</summary>
     public override void Click()

@@ -146,9 +146,6 @@ public partial class GodotObject : IDisposable
         if (_connections.TryGetValue(signal, out var list)) list.Remove(callable);
     }
 
-    public bool IsConnected(StringName signal, Callable callable) =>
-        _connections.TryGetValue(signal, out var list) && list.Contains(callable);
-
     public Godot.Collections.Array<Godot.Collections.Dictionary> GetSignalConnectionList(StringName signal)
     {
         var result = new Godot.Collections.Array<Godot.Collections.Dictionary>();

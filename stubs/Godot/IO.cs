@@ -124,7 +124,6 @@ public static class OS
     public static bool IsDebugBuild() => true;
     public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? "";
     public static void SetEnvironment(string variable, string value) => System.Environment.SetEnvironmentVariable(variable, value);
-    public static Error ShellOpen(string uri) { GD.Print($"OS: would open {uri}"); return Error.Ok; }
 }
 
 public static class DisplayServer

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Godot;
 
-public enum Key { None = 0, Space = 32, A = 65, Escape = 4194305, Enter = 4194309, F2 = 4194333, F3 = 4194334 }
+public enum Key { None = 0, Escape = 4194305, F2 = 4194333, F3 = 4194334 }
 public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 3 }
 public enum JoyButton { Invalid = -1, A = 0, B = 1, X = 2, Y = 3 }
 
@@ -16,7 +16,6 @@ public partial class InputEvent : Resource
     public bool IsPressed() => Pressed;
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) => Pressed && Action == action;
     public bool IsActionReleased(StringName action, bool exactMatch = false) => !Pressed && Action == action;
-    public bool IsAction(StringName action, bool exactMatch = false) => Action == action;
 }
 
 public partial class InputEventFromWindow : InputEvent { }
@@ -74,12 +73,6 @@ public static class Input
     {
         var state = Actions.GetValueOrDefault(action);
         return state.pressed && state.frame == SceneTree.Current?.Frame;
-    }
-
-    public static bool IsActionJustReleased(StringName action, bool exactMatch = false)
-    {
-        var state = Actions.GetValueOrDefault(action);
-        return !state.pressed && state.frame == SceneTree.Current?.Frame && state.frame != 0;
     }
 
     public static float GetActionStrength(StringName action, bool exactMatch = false) => IsActionPressed(action) ? 1 : 0;

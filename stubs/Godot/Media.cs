@@ -5,16 +5,12 @@ using System.Collections.Generic;
 
 namespace Godot;
 
-public partial class AudioStream : Resource { }
-
 public partial class AudioStreamPlayer : Node
 {
     [Signal] public delegate void FinishedEventHandler();
 
     private double _position;
-    public AudioStream Stream { get; set; }
     public float VolumeDb { get; set; }
-    public StringName Bus { get; set; } = "Master";
     public bool Playing { get; private set; }
 
     /// <summary>The length of the sound in seconds (0: it never ends by itself).</summary>
@@ -41,9 +37,6 @@ public partial class AudioStreamPlayer : Node
 
 public partial class AudioStreamPlayer2D : Node2D
 {
-    [Signal] public delegate void FinishedEventHandler();
-
-    public AudioStream Stream { get; set; }
     public float VolumeDb { get; set; }
     public bool Playing { get; private set; }
     public void Play(float fromPosition = 0) => Playing = true;
@@ -128,7 +121,6 @@ public partial class AnimationNodeStateMachinePlayback : Resource
 {
     public StringName CurrentNode { get; private set; } = "";
     public void Travel(StringName toNode, bool resetOnTeleport = true) => CurrentNode = toNode;
-    public StringName GetCurrentNode() => CurrentNode;
 }
 
 public partial class AnimationTree : AnimationMixer

@@ -17,7 +17,6 @@ public partial class Resource : RefCounted
 public partial class Node : GodotObject
 {
     [Signal] public delegate void ReadyEventHandler();
-    [Signal] public delegate void TreeExitingEventHandler();
 
     public enum ProcessModeEnum { Inherit, Pausable, WhenPaused, Always, Disabled }
     public enum InternalMode { Disabled, Front, Back }
@@ -34,7 +33,6 @@ public partial class Node : GodotObject
     public ProcessModeEnum ProcessMode { get; set; }
 
     public virtual void _EnterTree() { }
-    public virtual void _ExitTree() { }
     public virtual void _Ready() { }
     public virtual void _Process(double delta) { }
     public virtual void _PhysicsProcess(double delta) { }
@@ -47,7 +45,6 @@ public partial class Node : GodotObject
     public bool IsInsideTree() => _tree != null;
     public Node GetParent() => _parent;
     public T GetParent<T>() where T : class => (T)(object)_parent;
-    public int GetChildCount() => _children.Count;
     public Node GetChild(int index) => _children[index];
 
     public Array<Node> GetChildren(bool includeInternal = false) => new(_children);
@@ -96,8 +93,6 @@ public partial class Node : GodotObject
     private void PropagateExitTree()
     {
         foreach (var child in _children.ToList()) child.PropagateExitTree();
-        EmitSignal(SignalName.TreeExiting);
-        SafeCall(_ExitTree);
         _tree = null;
     }
 
@@ -149,11 +144,8 @@ public partial class Node : GodotObject
         return current;
     }
 
-    public NodePath GetPath() => _parent == null ? "/" + Name : $"{_parent.GetPath()}/{Name}";
-
     public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group);
-    public void RemoveFromGroup(StringName group) => _groups.Remove(group);
-    public bool IsInGroup(StringName group) => _groups.Contains(group);
+    internal bool IsInGroup(StringName group) => _groups.Contains(group);
     public Array<StringName> GetGroups() => new(_groups.Select(g => new StringName(g)));
 
     public void QueueFree() => SceneTree.QueueDelete(this);
@@ -449,7 +441,6 @@ public partial class PropertyTweener : Tweener
 
     public PropertyTweener SetDelay(double delay) { Delay = delay; return this; }
     public PropertyTweener SetTrans(Tween.TransitionType trans) => this;
-    public PropertyTweener SetEase(Tween.EaseType ease) => this;
 
     internal override bool Update(double time)
     {
@@ -483,7 +474,6 @@ public partial class CallbackTweener : Tweener
 {
     private readonly Callable _callback;
     internal CallbackTweener(Callable callback) => _callback = callback;
-    public CallbackTweener SetDelay(double delay) { Delay = delay; return this; }
 
     internal override bool Update(double time)
     {
@@ -499,10 +489,7 @@ public partial class CallbackTweener : Tweener
 
 public partial class Tween : RefCounted
 {
-    [Signal] public delegate void FinishedEventHandler();
-
     public enum TransitionType { Linear, Sine, Quint, Quart, Quad, Expo, Elastic, Cubic, Circ, Bounce, Back, Spring }
-    public enum EaseType { In, Out, InOut, OutIn }
 
     private readonly Node _bound;
     private readonly List<List<Tweener>> _steps = new();
@@ -535,11 +522,8 @@ public partial class Tween : RefCounted
     public Tween SetParallel(bool parallel = true) { _parallel = parallel; return this; }
     public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
     public Tween SetSpeedScale(float speed) { _speed = speed; return this; }
-    public Tween SetTrans(TransitionType trans) => this;
     public void Stop() { _running = false; _current = 0; _time = 0; }
-    public void Play() => _running = true;
     public void Kill() => _killed = true;
-    public bool IsRunning() => _running && !_killed;
 
     /// <summary>Advances the tween; false once it is finished or killed.</summary>
     internal bool Step(double delta)
@@ -562,11 +546,7 @@ public partial class Tween : RefCounted
             _time = 0;
             if (_current < _steps.Count) continue;
             _loopsDone++;
-            if (_loops != 0 && _loopsDone >= _loops)
-            {
-                EmitSignal(SignalName.Finished);
-                return false;
-            }
+            if (_loops != 0 && _loopsDone >= _loops) return false;
             _current = 0;
             foreach (var tweener in _steps.SelectMany(s => s)) tweener.Reset();
             if (_loopsDone > loopStart) return true;

@@ -17,8 +17,6 @@ public partial class Image : Resource
     public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format) =>
         new() { Width = width, Height = height, _data = new byte[width * height * 4] };
 
-    public int GetWidth() => Width;
-    public int GetHeight() => Height;
     public Color GetPixel(int x, int y) { var i = (y * Width + x) * 4; return new Color(_data[i] / 255f, _data[i + 1] / 255f, _data[i + 2] / 255f, _data[i + 3] / 255f); }
 
     public void SetPixel(int x, int y, Color color)
@@ -65,7 +63,6 @@ public partial class Texture2D : Resource
     public Texture2D(int width, int height) => _image = Image.CreateEmpty(width, height, false, Image.Format.Rgba8);
 
     public virtual int GetWidth() => _image?.Width ?? 0;
-    public virtual int GetHeight() => _image?.Height ?? 0;
     public virtual Image GetImage() => _image;
     internal void SetImage(Image image) => _image = image;
 }
@@ -85,7 +82,6 @@ public partial class AtlasTexture : Texture2D
     public Texture2D Atlas { get; set; }
     public Rect2 Region { get; set; }
     public override int GetWidth() => (int)Region.Size.X;
-    public override int GetHeight() => (int)Region.Size.Y;
 
     public override Image GetImage() => Atlas?.GetImage()?.GetRegion(new Rect2I(
         new Vector2I((int)Region.Position.X, (int)Region.Position.Y), new Vector2I((int)Region.Size.X, (int)Region.Size.Y)));
@@ -124,8 +120,6 @@ public static class ResourceLoader
         Builders[path] = build;
         Cache.Remove(path);
     }
-
-    public static bool Exists(string path, string typeHint = "") => Builders.ContainsKey(path) || File.Exists(ProjectSettings.GlobalizePath(path));
 
     public static Resource Load(string path, string typeHint = null, CacheMode cacheMode = CacheMode.Reuse)
     {

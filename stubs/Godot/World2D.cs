@@ -120,7 +120,6 @@ public partial class NavigationAgent2D : Node
     internal bool Finished = true;
 
     public float TargetDesiredDistance { get; set; } = 10;
-    public float PathDesiredDistance { get; set; } = 20;
 
     public Vector2 TargetPosition
     {
@@ -156,7 +155,15 @@ public partial class NavigationAgent2D : Node
         return link == null ? _target : link.ToGlobal(link.StartPosition);
     }
     public bool IsNavigationFinished() => Finished;
-    public bool IsTargetReachable() => true;
+    /// <summary>Whether the target lies in the agent's region or in one a link reaches (true when no region holds either).</summary>
+    public bool IsTargetReachable()
+    {
+        if (GetParent() is not Node2D owner) return true;
+        var from = World2D.Regions.FirstOrDefault(r => r.Contains(owner.GlobalPosition));
+        var to = World2D.Regions.FirstOrDefault(r => r.Contains(_target));
+        return from == null || to == null || from == to ||
+               World2D.Links.Any(l => l.Enabled && from.Contains(l.ToGlobal(l.StartPosition)) && to.Contains(l.ToGlobal(l.EndPosition)));
+    }
 
     internal void CheckArrival()
     {
@@ -178,7 +185,6 @@ public partial class NavigationPolygon : Resource
 public partial class NavigationLink2D : Node2D
 {
     public bool Enabled { get; set; } = true;
-    public bool Bidirectional { get; set; } = true;
     public Vector2 StartPosition { get; set; }
     public Vector2 EndPosition { get; set; }
 }
