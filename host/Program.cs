@@ -20,6 +20,7 @@ public static class Program
           rightclick <text|#n>      right-click a visible button
           type <text>               type into the focused text box
           slide <name> <value>      set a visible slider (e.g. _musicSlider 0.8)
+          key <F2|F3>               press and release a key (the debug build's dev keys)
           mouse <x> <y>             move the mouse to a world position
           mouseclick                left click at the mouse position, in the world
           wait <seconds>            let the game run
@@ -79,6 +80,11 @@ public static class Program
                 case "rightclick": if (!host.Click(rest, true)) Console.WriteLine($"no visible button '{rest}'"); break;
                 case "type": if (!host.Type(rest)) Console.WriteLine("no text box"); break;
                 case "slide": if (!host.Slide(args[0], Number(1))) Console.WriteLine($"no visible slider '{args[0]}'"); break;
+                case "key":
+                    var key = Enum.Parse<Key>(rest, true);
+                    host.PressKey(key, true);
+                    host.PressKey(key, false);
+                    break;
                 case "mouse": host.MoveMouse(new Vector2((float)Number(0), (float)Number(1))); break;
                 case "mouseclick": host.MouseClick(); break;
                 case "wait": host.Seconds(Number(0)); break;
@@ -88,7 +94,7 @@ public static class Program
                 default: Console.WriteLine($"unknown command '{word}' (help lists them)"); break;
             }
         }
-        catch (Exception e) when (e is FormatException or IndexOutOfRangeException)
+        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentException)
         {
             Console.WriteLine($"bad arguments for '{word}' (help lists them)");
         }
