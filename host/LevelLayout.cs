@@ -13,7 +13,7 @@ public static class ShopLayout
         shop.OutdoorEntranceLocation.Position = new Vector2(0, 50);
         shop.IndoorEntranceLocation.Position = new Vector2(1160, 205);
         var navigation = new NavigationPolygon();
-        navigation.AddOutline(RectPoly(new Node(), 320, 215, 1160, 107).Polygon);
+        navigation.AddOutline(Rect(320, 215, 1160, 107));
         Field<NavigationRegion2D>(shop, "_navRegion").NavigationPolygon = navigation;
         shop.WallArea.AddToGroup("Wall");
         RectPoly(shop.WallArea, 320, 40, 1160, 20);
@@ -22,7 +22,7 @@ public static class ShopLayout
         foreach (var (side, x) in new[] { ("left", 995), ("right", 1325) })
         {
             var wall = Field<TileMapLayer>(shop, $"_{side}Wall");
-            wall.AddChild(new CollisionPolygon2D { Name = "CollisionPolygon2D", Polygon = RectPoly(new Node(), 10, 200, x, 100).Polygon });
+            wall.AddChild(new CollisionPolygon2D { Name = "CollisionPolygon2D", Polygon = Rect(10, 200, x, 100) });
             var area = Field<Area2D>(shop, $"_{side}WallArea");
             area.Monitorable = false;
             area.AddToGroup("Wall");
@@ -43,7 +43,7 @@ public static class LevelLayout
     {
         RectPoly(level.OutdoorArea, 1200, 300, 0, 150);
         var street = new NavigationPolygon();
-        street.AddOutline(RectPoly(new Node(), 1200, 300, 0, 150).Polygon);
+        street.AddOutline(Rect(1200, 300, 0, 150));
         level.NavRegion.NavigationPolygon = street;
         level.ParkArea.Position = new Vector2(-450, 150);
         RectShape(level.ParkArea, 300, 300);
@@ -134,6 +134,4 @@ public static class LevelLayout
         demoNote.Visible = false;
         AddLabel(demoNote, "Thank you for playing the demo!");
     }
-
-    private static void Text(GodotObject owner, string field, string text) => Field<BaseButton>(owner, field).Set("text", text);
 }

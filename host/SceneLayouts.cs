@@ -22,13 +22,13 @@ public static class SceneLayouts
         return shape;
     }
 
+    /// <summary>The corners of a w×h rectangle centred on (x, y).</summary>
+    public static Vector2[] Rect(float w, float h, float x = 0, float y = 0) =>
+        new[] { new Vector2(x - w / 2, y - h / 2), new Vector2(x + w / 2, y - h / 2), new Vector2(x + w / 2, y + h / 2), new Vector2(x - w / 2, y + h / 2) };
+
     public static CollisionPolygon2D RectPoly(Node parent, float w, float h, float x = 0, float y = 0)
     {
-        var polygon = new CollisionPolygon2D
-        {
-            Name = "CollisionPolygon2D",
-            Polygon = new[] { new Vector2(x - w / 2, y - h / 2), new Vector2(x + w / 2, y - h / 2), new Vector2(x + w / 2, y + h / 2), new Vector2(x - w / 2, y + h / 2) }
-        };
+        var polygon = new CollisionPolygon2D { Name = "CollisionPolygon2D", Polygon = Rect(w, h, x, y) };
         parent.AddChild(polygon);
         return polygon;
     }
@@ -40,7 +40,7 @@ public static class SceneLayouts
         return label;
     }
 
-    private static void Text(GodotObject owner, string field, string text) => Field<BaseButton>(owner, field).Set("text", text);
+    public static void Text(GodotObject owner, string field, string text) => Field<BaseButton>(owner, field).Set("text", text);
 
     private static Vector2 FurnitureSize(Furniture furniture) => furniture switch
     {
@@ -230,7 +230,7 @@ public static class SceneLayouts
             var size = FurnitureSize(furniture);
             RectPoly(furniture.BuildArea, size.X, size.Y);
             furniture.BuildAreaOverlay.Visible = false;
-            furniture.BuildAreaOverlay.Polygon = RectPoly(new Node(), size.X, size.Y).Polygon;
+            furniture.BuildAreaOverlay.Polygon = Rect(size.X, size.Y);
             RectShape(furniture.ClickArea, size.X, size.Y + 8);
             if (furniture is Seat) RectPoly(furniture, size.X, size.Y);
             else RectShape(furniture, size.X, size.Y);
