@@ -290,7 +290,7 @@ public static class SceneLayouts
         {
             var deco = Field<Area2D>(wall, "_wallDecoArea");
             deco.AddToGroup("Wall");
-            RectPoly(deco, 16, 16);
+            RectPoly(deco, 24, 24);
             var checks = new[] { ("_rightCheckArea", 16, 0), ("_leftCheckArea", -16, 0), ("_upCheckArea", 0, -16), ("_downCheckArea", 0, 16) };
             foreach (var (field, x, y) in checks) RectShape(Field<Area2D>(wall, field), 4, 4, x, y);
         });

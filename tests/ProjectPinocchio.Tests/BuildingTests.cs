@@ -89,6 +89,10 @@ public class BuildingTests
         Assert.True(TestGame.Field<Sprite2D>(left, "_rightConnector").Visible);
         Assert.True(TestGame.Field<Sprite2D>(right, "_leftConnector").Visible);
         Assert.False(TestGame.Field<Sprite2D>(left, "_leftConnector").Visible);
+        var money = game.Player.AccountBalance;
+        var onWall = game.Place("Painting", new Vector2(1043, 102));
+        Assert.True(onWall.IsPlacedInLevel);
+        Assert.Equal(money - 10, game.Player.AccountBalance);
 
         game.WalkTo(new Vector2(1160, 200));
         game.Host.Seconds(1);
