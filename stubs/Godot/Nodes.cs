@@ -93,6 +93,7 @@ public partial class Node : GodotObject
     private void PropagateExitTree()
     {
         foreach (var child in _children.ToList()) child.PropagateExitTree();
+        if (this is CollisionObject2D or TileMapLayer) World2D.LeaveTree((Node2D)this);
         _tree = null;
     }
 

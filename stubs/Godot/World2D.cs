@@ -253,6 +253,7 @@ internal static class World2D
     internal static double PhysicsDelta = 1.0 / 60;
     internal static List<NavigationRegion2D> Regions = new();
     internal static List<NavigationLink2D> Links = new();
+    private static List<Area2D> _areas = new();
     private static string _regions = "";
 
     internal static void Reset()
@@ -287,6 +288,7 @@ internal static class World2D
             if (node is TileMapLayer t) objects.Add((t, new Shapes(t.Shapes())));
             else if (node is PhysicsBody2D or Area2D) objects.Add(((Node2D)node, new Shapes(((CollisionObject2D)node).Shapes())));
         }
+        _areas = objects.Select(o => o.node).OfType<Area2D>().ToList();
         var grid = new System.Collections.Generic.Dictionary<(int, int), List<int>>();
         for (var i = 0; i < objects.Count; i++)
             foreach (var cell in objects[i].shapes.Cells())
@@ -310,7 +312,7 @@ internal static class World2D
                 ordered.Sort();
                 foreach (var j in ordered)
                 {
-                    if (j == i || !Overlap(shapes, objects[j].shapes)) continue;
+                    if (j == i || !objects[j].node.IsInsideTree() || !Overlap(shapes, objects[j].shapes)) continue;
                     if (objects[j].node is Area2D other) { if (other.Monitorable) newAreas.Add(other); }
                     else newBodies.Add(objects[j].node);
                 }
@@ -336,6 +338,16 @@ internal static class World2D
 
         foreach (var agent in nodes.OfType<NavigationAgent2D>().Where(a => a.CanProcess()))
             agent.CheckArrival();
+    }
+
+    /// <summary>As in Godot, a body or area that leaves the tree exits the areas it overlaps, while it is still valid.</summary>
+    internal static void LeaveTree(Node2D node)
+    {
+        foreach (var area in _areas.Where(a => a.IsInsideTree()).ToList())
+        {
+            if (area.Bodies.Remove(node)) area.EmitSignal(Area2D.SignalName.BodyExited, node);
+            if (node is Area2D other && area.Areas.Remove(other)) area.EmitSignal(Area2D.SignalName.AreaExited, other);
+        }
     }
 
     internal static void PickInput(SceneTree tree, InputEvent @event)
