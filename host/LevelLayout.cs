@@ -62,6 +62,13 @@ public static class LevelLayout
 
         var player = builder.Instance<Player>(level, Scenes.Player, "Player");
         player.Position = new Vector2(0, 150);
+        var ui = new CanvasLayer { Name = "Interface" };
+        level.AddChild(ui);
+        foreach (var control in new Control[] { builder.Add<Hud>(ui), builder.Add<UpgradesMenu>(ui), builder.Add<DialogManager>(ui), builder.Add<InGameMenu>(ui) })
+            control.Name = control.GetType().Name;
+        var demoNote = builder.Add<DemoNote>(ui);
+        demoNote.Visible = false;
+        AddLabel(demoNote, "Thank you for playing the demo!");
         foreach (var node in new Node[] { level.Shop, level.Stefan, spawner, level.TimeManager }) Move(node, level);
 
         var placer = builder.Add<FurniturePlacer>(level);
@@ -125,13 +132,5 @@ public static class LevelLayout
         builder.Add<SaleCoin>(level);
         builder.Add<ProximitySensor>(level);
         builder.Add<GameMenus.UpdateNotes>(level);
-
-        var ui = new CanvasLayer { Name = "Interface" };
-        level.AddChild(ui);
-        foreach (var control in new Control[] { builder.Add<Hud>(ui), builder.Add<UpgradesMenu>(ui), builder.Add<DialogManager>(ui), builder.Add<InGameMenu>(ui) })
-            control.Name = control.GetType().Name;
-        var demoNote = builder.Add<DemoNote>(ui);
-        demoNote.Visible = false;
-        AddLabel(demoNote, "Thank you for playing the demo!");
     }
 }
