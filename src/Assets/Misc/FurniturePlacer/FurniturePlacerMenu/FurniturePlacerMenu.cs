@@ -73,8 +73,8 @@ public partial class FurniturePlacerMenu : BControl, IUiContext, ISaveAble
         {
             var menuItem = _furnitureMenuItemScene.Instantiate<FurnitureMenuItem>();
             menuItem.Instantiate(item);
-            menuItem.ButtonDown += () => HandleItemChosen(item);
             _itemsContainer.AddChild(menuItem);
+            menuItem.ButtonDown += () => HandleItemChosen(item);
         }
 
         _closeButton.GrabFocus();
