@@ -54,7 +54,7 @@ public class CustomerTests
         Assert.Contains($"£{price + change} - Customer gave", game.Host.Screen());
 
         var money = game.Player.AccountBalance;
-        for (var i = 0; i < change + 5; i++) game.Click("Five");
+        for (var i = 0; i < change + 5 && screen.Visible; i++) game.Click("Five");
         Assert.Equal(change / 5 * 5, TestGame.Field<int>(screen, "_currentTotal"));
         for (var i = 0; i < change % 5; i++) game.Click("One");
         Assert.Equal(money + price, game.Player.AccountBalance);
@@ -74,6 +74,27 @@ public class CustomerTests
         Assert.Contains(game.Stacks, s => s.Books.Any(b => b.Book == book));
         Assert.Equal("LeaveShop", Intention(customer));
         Assert.True(game.WaitFor(() => Npcs(game).All(n => n.Location == DoorTeleporter.Location.Outdoor), 30));
+    }
+
+    [Fact]
+    public void ACustomerEnteringAShopWithNoShelfLeft()
+    {
+        var game = new TestGame();
+        game.SetUpShop();
+        game.OpenShop();
+        Assert.True(game.WaitFor(() => Npcs(game).Any(n => Intention(n) == "WalkToShelf" && n.Location == DoorTeleporter.Location.Outdoor), 120));
+        var customer = Npcs(game).First(n => Intention(n) == "WalkToShelf" && n.Location == DoorTeleporter.Location.Outdoor);
+        game.Host.Tap("open_build_menu");
+        game.Click("Demolish");
+        game.Host.MoveMouse(new Vector2(1220, 60));
+        game.Host.Frames(2);
+        game.Host.MouseClick();
+        game.Host.Tap("furniture_placer_cancel");
+        Assert.Empty(game.Global.Level.Shop.GetAllShelves());
+
+        Assert.True(game.WaitFor(() => customer.GlobalPosition.X > 1000, 10));
+        Assert.Equal(DoorTeleporter.Location.Indoor, customer.Location);
+        Assert.Equal("LeaveShop", Intention(customer));
     }
 
     [Fact]

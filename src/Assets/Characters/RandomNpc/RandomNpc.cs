@@ -567,11 +567,11 @@ public partial class RandomNpc : BCharacterBody2D, IInteractable
         }
 
         var shelf = _shop.GetRandomShelf();
-        if (_currentShelf == null)
+        if (shelf == null)
         {
             IsFrozen = true;
-            _currentShelf = _shop.GetRandomShelf();
-            if (_currentShelf == null)
+            shelf = _shop.GetRandomShelf();
+            if (shelf == null)
             {
                 InitiateLeaveShop();
                 return;
