@@ -75,7 +75,7 @@ public partial class Shelf : Furniture, IInteractable, IBookStorage
 
     internal bool HasSpace()
     {
-        return Slots > BookSlots.Count;
+        return Slots > BookSlots.Count(x => x.Book != null);
     }
 
     internal void UpdateSprites()
