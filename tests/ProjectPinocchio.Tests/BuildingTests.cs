@@ -50,6 +50,10 @@ public class BuildingTests
         game.Host.Frames(3);
         Assert.Equal(UiStateManager.State.None, game.Ui.CurrentState);
         Assert.Equal(money - 30, game.Player.AccountBalance);
+        var bakes = 0;
+        game.Global.Level.NavRegion.BakeFinished += () => bakes++;
+        game.Host.Seconds(1);
+        Assert.InRange(bakes, 0, 1);
     }
 
     [Fact]

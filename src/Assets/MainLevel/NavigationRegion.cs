@@ -24,6 +24,7 @@ public partial class NavigationRegion : NavigationRegion2D
 		{
 			_bakeQueue--;
 		};
+		_bakeQueue++;
 		BakeNavigationPolygon(onThread: true);
 	}
 
