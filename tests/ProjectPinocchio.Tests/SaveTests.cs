@@ -88,7 +88,9 @@ public class SaveTests
         first.Host.Tap("escape");
         first.Click("Save Game");
         var file = first.SavePath("ANN.json");
-        File.WriteAllText(file, File.ReadAllText(file).Replace("\"1.1.2\"", "\"1.0.2\""));
+        var older = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file).Replace("\"1.1.2\"", "\"1.0.2\""))!.AsObject();
+        older.Remove("NpcSpawner");
+        File.WriteAllText(file, older.ToJsonString());
 
         var game = first.Restart();
         game.Click("Continue Game");
@@ -98,6 +100,7 @@ public class SaveTests
         game.Click("Close");
         game.Host.Frames(2);
         Assert.Equal(UiStateManager.State.None, game.Ui.CurrentState);
+        Assert.NotEmpty(game.Global.Level.NpcSpawner.GetAllNpcs());
     }
 
     [Fact]

@@ -209,6 +209,7 @@ public partial class NpcSpawner : BNode, ISaveAble
 		var globalSave = Global.GlobalSaveData;
 		if (!globalSave.ContainsKey("NpcSpawner"))
 		{
+			_isLoaded = true;
 			return;
 		}
 
