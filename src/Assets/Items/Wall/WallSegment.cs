@@ -54,7 +54,10 @@ public partial class WallSegment : Furniture
             joinedToRight = GlobalPosition.DistanceTo(wall.GlobalPosition) == 16;
             
             if (joinedToRight)
+            {
                 _rightWall = wall;
+                break;
+            }
         }
 
         foreach (var area in _leftCheckArea.GetOverlappingAreas())
@@ -67,7 +70,10 @@ public partial class WallSegment : Furniture
             joinedToLeft = GlobalPosition.DistanceTo(wall.GlobalPosition) == 16;
             
             if (joinedToLeft)
+            {
                 _leftWall = wall;
+                break;
+            }
         }
 
         foreach (var area in _upCheckArea.GetOverlappingAreas())
@@ -80,7 +86,10 @@ public partial class WallSegment : Furniture
             joinedToAbove = GlobalPosition.DistanceTo(wall.GlobalPosition) == 16;
 
             if (joinedToAbove)
+            {
                 _aboveWall = wall;
+                break;
+            }
         }
 
         foreach (var area in _downCheckArea.GetOverlappingAreas())
@@ -93,7 +102,10 @@ public partial class WallSegment : Furniture
             joinedToBelow = GlobalPosition.DistanceTo(wall.GlobalPosition) == 16;
             
             if (joinedToBelow)
+            {
                 _belowWall = wall;
+                break;
+            }
         }
 
         _joinedToRight = joinedToRight;
@@ -101,7 +113,7 @@ public partial class WallSegment : Furniture
         _joinedToLeft = joinedToLeft;
         _joinedToBelow = joinedToBelow;
 
-        base._Process(delta);
+        base._PhysicsProcess(delta);
     }
 
     public override void _Process(double delta)
