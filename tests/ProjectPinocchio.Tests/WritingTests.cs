@@ -138,7 +138,10 @@ public class WritingTests
         game.Click("Publish");
         game.Click("Fantasy");
         game.Click("Publish Book");
+        game.Click("Publish Book");
         game.Host.Seconds(1.5);
+        Assert.Single(game.Global.BookLoader.AllBookResources, b => b.BookName == "The Shelf Life");
+        Assert.Single(game.Global.Level.Shop.AvailableBookTitles, t => t == "The Shelf Life");
 
         var published = game.Global.BookLoader.GetBook("The Shelf Life");
         Assert.Equal(Book.Genre.SciFi, published.Genre);

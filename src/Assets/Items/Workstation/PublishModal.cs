@@ -29,6 +29,9 @@ public partial class PublishModal : BControl
 
     private async void HandlePublish()
     {
+        if (_currentBook.IsPublished)
+            return;
+
         // publish book
         var genre = (Book.Genre)_genreButton.GetItemId(_genreButton.Selected);
         _currentBook.Genre = genre;
