@@ -131,9 +131,9 @@ public partial class CashRegister : Furniture, IHoldInteractable, IInteractable
 
 	private void FinishedCheckout()
 	{
-		Stop();
 		if (!_shop.IsShopOpen)
 			Global.EventBus.EmitSignal(EventBus.SignalName.OpenShop);
+		Stop();
 	}
 
 	internal void CustomerArrived(RandomNpc randomNpc)
