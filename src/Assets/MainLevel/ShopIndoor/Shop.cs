@@ -401,6 +401,7 @@ public partial class Shop : BNode, ISaveAble
 			
 			var firstBook = bookResources.PickRandom();
 			bookResources.Remove(firstBook);
+			AvailableBookTitles.Add(firstBook.BookName);
 			
 			if (!bookResources.Any())
 			{
@@ -408,7 +409,6 @@ public partial class Shop : BNode, ISaveAble
 			}
 			
 			var secondBook = bookResources.PickRandom();
-			AvailableBookTitles.Add(firstBook.BookName);
 			AvailableBookTitles.Add(secondBook.BookName);
 		}
 		
