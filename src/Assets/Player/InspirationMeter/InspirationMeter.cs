@@ -67,13 +67,14 @@ public partial class InspirationMeter : BNode
         
         SoundPlayer.InspirationGained();
 
-        if (_timer != null)
+        if (_timer != null && _timer.TimeLeft > 0)
         {
             _timer.SetTimeLeft(5);
             IncreaseInspirationMeter(amount);
             return;
         }
         
+        _currentTween?.Kill();
         _currentTween = CreateTween();
         _timer = GetTree().CreateTimer(5);
         
