@@ -53,6 +53,9 @@ public partial class UpgradesMenu : BControl, ISaveAble, IUiContext
 		_leftExpansionButton.Disabled = _leftExpansionUnlocked || Global.Level.Shop.IsShopOpen;
 		_rightExpansionButton.Disabled = _rightExpansionUnlocked || Global.Level.Shop.IsShopOpen;
 		_unlockSelfCheckoutButton.Disabled = _selfCheckoutUnlocked || Global.Level.Shop.IsShopOpen;
+		_unlockVoombaButton.Disabled = _voombaUnlocked || Global.Level.Shop.IsShopOpen;
+		_unlockDirectionSignButton.Disabled = _directionSignUnlocked || Global.Level.Shop.IsShopOpen;
+		_unlockStorageButton.Disabled = _storageUnlocked || Global.Level.Shop.IsShopOpen;
 	}
 
 	public override void _Input(InputEvent @event)
