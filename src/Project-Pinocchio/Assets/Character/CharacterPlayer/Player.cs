@@ -160,7 +160,7 @@ public partial class Player : BCharacterBody2D, ISaveAble
 
         if (Input.IsActionJustPressed("gamepad_interact") && UiStateManager.CurrentState == UiStateManager.State.None)
         {
-            foreach (Node2D interactable in allInteractables)
+            foreach (Node2D interactable in allInteractables.OrderBy(x => x.GlobalPosition.DistanceTo(GlobalPosition)))
             {
                 if (interactable is IInteractable interactable2D)
                 {
