@@ -953,7 +953,7 @@ public partial class RandomNpc : BCharacterBody2D, IInteractable
             return;
         }
 
-        if (bookSlot == null && BookToBuy == null)
+        if (bookSlot == null && BookWanted == null)
         {
             InitiateSearchForShelf();
             return;
