@@ -237,7 +237,7 @@ public partial class ScriptedNpc : BCharacterBody2D, ISaveAble, IInteractable {
         if(_waitTimer != null && IsInstanceValid(_waitTimer)) {
             _waitTimer.QueueFree();
         }
-        return base.CreateTimer(a);
+        return _waitTimer = base.CreateTimer(a);
     }
 
     public void Save(Godot.Collections.Dictionary globalSaveData) {
