@@ -18,16 +18,16 @@ public partial class LargeMirror : LargeDeco, IInteractable
 
 	public void HideInteractability(Player player)
 	{
-		if (!CanInteract)
-		{
-			return;
-		}
-
 		player.Keybindings.HideOpenCharacterCreator();
 	}
 
 	public void ShowInteractability(Player player)
 	{
+		if (!CanInteract)
+		{
+			return;
+		}
+
 		player.Keybindings.ShowOpenCharacterCreator();
 	}
 }
