@@ -47,7 +47,7 @@ public partial class NameCreator : BControl
 		{
 			Global.Player.CharacterName = this._nameBox.Text;
 
-			string playerFileName = Global.Player.CharacterName.Replace(" ", "-") + ".json";
+			string playerFileName = string.Join("_", Global.Player.CharacterName.Replace(" ", "-").Split(System.IO.Path.GetInvalidFileNameChars())) + ".json";
 			Global.GlobalSaveFileName = playerFileName;
 
 			this.Visible = false;
