@@ -276,6 +276,9 @@ public partial class Postman : BCharacterBody2D, ISaveAble
 			var bookResource = Global.BookLoader.GetBook(bookName);
 			_orderedBooks.Add(bookResource);
 		}
+
+		if (_state == State.Wait && _intention == Intention.DropItems)
+			DropOffItems();
 	}
 
 	internal static Vector2 RandomOffset()
