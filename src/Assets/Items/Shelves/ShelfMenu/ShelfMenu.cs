@@ -54,7 +54,7 @@ public partial class ShelfMenu : BControl, IUiContext
 
     public override void _Input(InputEvent @event)
     {
-        if (Input.IsActionPressed("gamepad_cancel_action") && UiStateManager.CurrentState == UiStateManager.State.ShelfMenu && UiStateManager.CurrentContext == this)
+        if (@event.IsActionPressed("gamepad_cancel_action") && UiStateManager.CurrentState == UiStateManager.State.ShelfMenu && UiStateManager.CurrentContext == this)
         {
             CloseContext();
         }
