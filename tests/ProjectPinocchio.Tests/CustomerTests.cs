@@ -77,7 +77,7 @@ public class CustomerTests
     }
 
     [Fact]
-    public void ACustomerEnteringAShopWithNoShelfLeft()
+    public void ACustomerEnteringAfterTheOnlyShelfIsSoldLeaves()
     {
         var game = new TestGame();
         game.SetUpShop();
